@@ -142,8 +142,8 @@ namespace WindowsPrivacy
             {
                 case "check":
                 {
-                    List<ItemState> states = engine.Detect(sel, saved?.Applied, onProgress: null);
-                    string report = Report.Build(catalog, sys, states, diagnostics: null, findings: engine.Diag.Environment.Findings);
+                    List<ItemState> states = engine.Detect(sel, saved?.Applied, progress: null);
+                    string report = Report.Build(catalog, sys, states, selected: null, env: engine.Diag.Environment.Findings);
                     o.WriteLine(report);
                     string savePath = a.Get("report");
                     if (savePath != null && savePath.Length > 0) { Report.Save(savePath, report); o.WriteLine(L.F("ui.reportSaved", savePath)); }
@@ -195,7 +195,7 @@ namespace WindowsPrivacy
                     if (apply)
                     {
                         outcome = engine.Apply(work, null);
-                        rec.RecordApplied(outcome, catalog.Version, fresh: true);
+                        rec.RecordApplied(outcome, catalog.Version, byUser: true);
                         // Items already in effect, except irreversible ones.
                         rec.RecordHolding(pre.Where(s => s.Status == ItemStatus.Applied && s.Item.Risk != "irreversible").Select(s => s.Item.Id), catalog.Version);
                         // Everything chosen in this batch, including items already in effect (so data.json describes what the machine has).
@@ -219,7 +219,7 @@ namespace WindowsPrivacy
                     }
                     rec.Preset = PresetOf(catalog, sys, rec.Selected);
                     rec.LastLang = L.StorableLang ?? rec.LastLang;
-                    try { rec.Save(profilePath, force: true); }
+                    try { rec.Save(profilePath, includeApplied: true); }
                     catch (Exception ex) { o.WriteLine(L.F("ui.profileSaveFailed", ex.Message)); }
 
                     string per = Report.BuildOutcomes(outcome);

@@ -1014,7 +1014,7 @@ namespace WindowsPrivacy
                         if (plan.ToApply.Count > 0)
                         {
                             var outs = _s.Engine.Apply(plan.ToApply, (d, t) => rep.Report(100.0 * (off + d) / total), false);
-                            _s.Profile.RecordApplied(outs, _s.Catalog.Version, manual: true);
+                            _s.Profile.RecordApplied(outs, _s.Catalog.Version, byUser: true);
                             _s.MarkReapplied(outs);
                             outcomes.AddRange(outs);
                         }
@@ -1067,7 +1067,7 @@ namespace WindowsPrivacy
                         var targets = (ids ?? new List<string>()).Select(_s.Catalog.Find)
                             .Where(c => c != null && c.Cleanup).ToList();
                         var outs = _s.Engine.Apply(targets, (d, t) => rep.Report(100.0 * d / Math.Max(t, 1)), false);
-                        _s.Profile.RecordApplied(outs, _s.Catalog.Version, manual: true);
+                        _s.Profile.RecordApplied(outs, _s.Catalog.Version, byUser: true);
                         outcomes.AddRange(outs);
                         actionedItems.AddRange(targets);
                     }

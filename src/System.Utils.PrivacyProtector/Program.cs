@@ -111,7 +111,7 @@ namespace WindowsPrivacy
                     string full = Path.GetFullPath(selFile);
                     string temp = Path.GetFullPath(Path.GetTempPath());
                     if (full.StartsWith(temp, StringComparison.OrdinalIgnoreCase) &&
-                        Path.GetFileName(full).StartsWith("SystemUtils_PrivacyProtector_selection_", StringComparison.OrdinalIgnoreCase))
+                        Path.GetFileName(full).StartsWith("AlriNor_PrivacyProtector_selection_", StringComparison.OrdinalIgnoreCase))
                         File.Delete(full);
                 }
             }

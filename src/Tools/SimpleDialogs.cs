@@ -44,16 +44,16 @@ namespace WindowsPrivacy {
             var nt = Short(items, i => i.NoticeShort);
             if (max) {
                 dlg.Bar(L.T("simple.dlgMaxWarn"), SimpleDialog.BarKind.Warn);
-                dlg.Bullets(null, br, marker: SimpleDialog.Mark.Breaks);
-            } else dlg.Bullets(L.T("simple.breaksHead"), br, marker: SimpleDialog.Mark.Breaks);
-            dlg.Bullets(L.T("simple.noticeHead"), nt, marker: SimpleDialog.Mark.Info);
+                dlg.Bullets(null, br, mark: SimpleDialog.Mark.Breaks);
+            } else dlg.Bullets(L.T("simple.breaksHead"), br, mark: SimpleDialog.Mark.Breaks);
+            dlg.Bullets(L.T("simple.noticeHead"), nt, mark: SimpleDialog.Mark.Info);
             // Uwagi zależne od systemu, każda tylko raz.
             foreach (string note in items.Where(i => i.OsNote != null && i.OsNote.Os == sys.OsTag)
                 .Select(i => i.OsNote.Text.Get(L.Lang)).Distinct())
                 dlg.Bar(note, SimpleDialog.BarKind.Warn);
             if (alsoRevert != null && alsoRevert.Count > 0)
                 dlg.Bullets(L.T("simple.dlgLowerText"), alsoRevert.Select(i => i.Name.Get(L.Lang)).ToList(),
-                            marker: SimpleDialog.Mark.Dot);
+                            mark: SimpleDialog.Mark.Dot);
             dlg.FooterText(L.T("simple.dlgCanRevert"));
             dlg.UacHint(needsUac);
             dlg.Button(Yes, max ? L.T("simple.dlgMaxButton") : L.T("simple.set"), primary: true);
@@ -68,7 +68,7 @@ namespace WindowsPrivacy {
         public static SimpleDialog BuildLower(Window owner, string level, LevelPlan plan, bool needsUac) {
             var dlg = new SimpleDialog(owner, L.F("simple.dlgLower", LevelAccusative(level)));
             dlg.Bullets(L.T("simple.dlgLowerText"), plan.ToRevert.Select(i => i.Name.Get(L.Lang)).ToList(),
-                        marker: SimpleDialog.Mark.Dot);
+                        mark: SimpleDialog.Mark.Dot);
             if (plan.ToApply.Count > 0)
                 dlg.Text(L.F("simple.dlgAlsoApply", plan.ToApply.Count));
             dlg.UacHint(needsUac);
@@ -184,7 +184,7 @@ namespace WindowsPrivacy {
                                                 IList<string> bullets = null, string warning = null) {
             var dlg = new SimpleDialog(owner, heading);
             dlg.Text(text);
-            dlg.Bullets(null, bullets, marker: SimpleDialog.Mark.Dot);
+            dlg.Bullets(null, bullets, mark: SimpleDialog.Mark.Dot);
             if (!string.IsNullOrEmpty(warning)) dlg.Bar(warning, SimpleDialog.BarKind.Warn);
             dlg.Button(Yes, yes, primary: true);
             dlg.Button(Back, L.T("ui.cancel"), false, true, true);

@@ -52,7 +52,7 @@ namespace WindowsPrivacy
                 VerticalAlignment = VerticalAlignment.Center,
                 ToolTip = tip ?? text
             };
-            b.Content = Icons.WithText(text, icon, keepWhenCompact: true);
+            b.Content = Icons.WithText(text, icon, iconFirst: true);
             AutomationProperties.SetName(b, text);
             if (!string.IsNullOrEmpty(tip)) AutomationProperties.SetHelpText(b, tip);
             b.Click += click;

@@ -17,7 +17,7 @@ namespace WindowsPrivacy
                 return null;
 
             bool hasSystem = s.Sys.IsAdmin;
-            string ok = SimpleDialogs.BuildLeftover(owner, names, requireAdmin: !hasSystem).Ask();
+            string ok = SimpleDialogs.BuildLeftover(owner, names, needsUac: !hasSystem).Ask();
             if (ok != "yes")
                 return null;
 

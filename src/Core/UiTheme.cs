@@ -1,0 +1,10 @@
+namespace WindowsPrivacy.Core
+{
+    /// <summary>The window theme <see cref="ThemeChoice"/> decides on.</summary>
+    public enum UiTheme
+    {
+        Light,
+        Dark,
+        HighContrast
+    }
+}
