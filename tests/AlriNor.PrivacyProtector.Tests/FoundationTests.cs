@@ -4,6 +4,9 @@ using System.IO;
 using WindowsPrivacy.Core;
 using Xunit;
 
+// Several tests set the static L.Lang: run them one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AlriNor.PrivacyProtector.Tests
 {
     public class FoundationTests : IDisposable
