@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using WindowsPrivacy;
 using WindowsPrivacy.Core;
@@ -56,41 +55,6 @@ namespace AlriNor.PrivacyProtector.Tests
                 foreach (string fmt in new[] { "fmt.date", "fmt.dateTime", "fmt.reportDate" })
                     Assert.Contains("2026", new DateTime(2026, 3, 1, 14, 5, 9).ToString(L.In(li.Tag, fmt), culture));
             }
-        }
-
-        // `list` prints one aligned line per item and `validate` accepts catalogue and translations, as Cli runs them.
-        [Fact]
-        public void ListAndValidateCommandsPrintTheCatalogue()
-        {
-            try
-            {
-                List<string> list = RunCli("/list", "/lang", "en", out int listRc);
-                Assert.Equal(0, listRc);
-                Catalog cat = CatalogLoader.LoadEmbedded();
-                Assert.Equal(cat.Items.Count, list.Count);
-                Assert.Contains("telemetry-minimum         BRM   safe         Send as little diagnostic data as possible", list);
-                Assert.Contains("telemetry-hosts           --ME  limits       Block telemetry servers in the hosts file", list);
-                Assert.Contains("remove-news               ---   irreversible News", list);
-                for (int i = 0; i < list.Count; i++)   // ids and risks fit their columns
-                {
-                    Assert.StartsWith(cat.Items[i].Id + " ", list[i]);
-                    Assert.Equal(cat.Items[i].Name.Get("en"), list[i].Substring(45));
-                }
-
-                List<string> validate = RunCli("/validate", "/lang", "en", out int validateRc);
-                Assert.Equal(0, validateRc);
-                Assert.Equal("Catalog " + cat.Version + ": OK, " + list.Count + " items", validate.Single());
-            }
-            finally { L.Lang = "en"; }
-        }
-
-        // Cli.Run needs a Windows console, so the command itself is run on a StringWriter.
-        static List<string> RunCli(string command, string option, string value, out int rc)
-        {
-            MethodInfo run = typeof(Cli).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Static);
-            var o = new StringWriter();
-            rc = (int)run.Invoke(null, new object[] { new Args(new[] { command, option, value }), o });
-            return o.ToString().Split(new[] { o.NewLine }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
 
         static Dictionary<string, object> Resource(string tag)

@@ -94,5 +94,27 @@ namespace AlriNor.PrivacyProtector.Tests
             Assert.Equal(0, store.Count);
             Assert.Single(Directory.GetFiles(_dir, "backup.json.broken_*"));
         }
+
+        // Success and "needs change" go by several names in the handlers; every consumer must see each one.
+        [Fact]
+        public void EverySpellingOfSuccessAndChangeCounts()
+        {
+            var item = new CatalogItem { Id = "x" };
+            Func<OutcomeKind, ActionOutcome> o = k => new ActionOutcome { Item = item, Kind = k, Action = new ActionDef { Type = "service" } };
+            // the service handler says Changed, the appx handler Done; the profile tests Applied
+            var profile = new Profile();
+            profile.RecordApplied(new[] { o(OutcomeKind.Changed), o(OutcomeKind.AlreadyOk) }, "2026.12.1");
+            Assert.Contains("x", profile.Applied);
+            profile.RecordReverted(new[] { o(OutcomeKind.Done) });
+            Assert.DoesNotContain("x", profile.Applied);
+            var failed = new Profile();
+            failed.RecordApplied(new[] { o(OutcomeKind.Done), o(OutcomeKind.Failed) });
+            Assert.Empty(failed.Applied);
+
+            // a service or task set back (Unsafe) is a reverted item, not an unknown one
+            var changed = new ActionState { Status = ActionStatus.Unsafe };
+            Assert.True(changed.NeedsChange);
+            Assert.Equal(ItemStatus.Reverted, ItemState.Aggregate(new[] { changed, new ActionState { Status = ActionStatus.Ok } }, true));
+        }
     }
 }

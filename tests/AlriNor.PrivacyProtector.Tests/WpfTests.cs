@@ -72,5 +72,16 @@ namespace AlriNor.PrivacyProtector.Tests
             Assert.Equal("Repair", fvm.FixLabel);
             Assert.NotNull(finding.Fix);   // the finding itself stays as the scan made it
         }
+
+        // Windows' theme decides unless /uitheme forces one; high contrast wins over light/dark (T1).
+        [Fact]
+        public void ThemeFollowsWindowsUnlessForced()
+        {
+            Assert.Equal(UiTheme.Dark, ThemeChoice.Resolve(0, false, null));
+            Assert.Equal(UiTheme.Light, ThemeChoice.Resolve(null, false, "nonsense"));
+            Assert.Equal(UiTheme.HighContrast, ThemeChoice.Resolve(0, true, null));
+            Assert.Equal(UiTheme.Light, ThemeChoice.Resolve(0, true, "light"));
+            Assert.Equal(UiTheme.HighContrast, ThemeChoice.Parse(" HC "));
+        }
     }
 }
