@@ -17,7 +17,7 @@ namespace WindowsPrivacy.Core
         public const int STD_OUTPUT_HANDLE = -11;
         public const int ATTACH_PARENT_PROCESS = -1;
 
-        const uint READ_CONTROL = 0x20000, DELETE = 0x10000, SYNCHRONIZE = 0x100000, FILE_READ_ATTRIBUTES = 0x80;
+        const uint READ_CONTROL = 0x20000, DELETE = 0x10000, SYNCHRONIZE = 0x100000, FILE_READ_ATTRIBUTES = 0x80, FILE_LIST_DIRECTORY = 1;
         const uint FILE_SHARE_READ = 1, FILE_SHARE_WRITE = 2, FILE_SHARE_DELETE = 4, OPEN_EXISTING = 3;
         const uint FILE_FLAG_BACKUP_SEMANTICS = 0x02000000, FILE_FLAG_OPEN_REPARSE_POINT = 0x00200000;
         const int SE_FILE_OBJECT = 1;
@@ -65,7 +65,7 @@ namespace WindowsPrivacy.Core
         public static extern bool AttachConsole(int processId);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern bool GetUserPreferredUILanguages(uint flags, out uint count, char[] buffer, ref uint size);
+        static extern bool GetUserPreferredUILanguages(uint flags, out uint count, [Out] char[] buffer, ref uint size);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern SafeFileHandle CreateFileW(string name, uint access, uint share, IntPtr security,
@@ -235,12 +235,13 @@ namespace WindowsPrivacy.Core
 
         /// <summary>
         /// Opens a folder or file (a reparse point itself, not its target) and holds it: without
-        /// FILE_SHARE_DELETE nobody can rename or delete it while the handle lives. Null with the
-        /// Win32 error otherwise (2/3 missing, 32/33 held by someone else).
+        /// FILE_SHARE_DELETE nobody can rename or delete it while the handle lives (Windows records
+        /// share modes only for handles with data or delete access, hence FILE_LIST_DIRECTORY).
+        /// Null with the Win32 error otherwise (2/3 missing, 32/33 held by someone else).
         /// </summary>
         public static SafeFileHandle OpenHeld(string path, out int error)
         {
-            return Open(path, READ_CONTROL | FILE_READ_ATTRIBUTES | SYNCHRONIZE, FILE_SHARE_READ | FILE_SHARE_WRITE, out error);
+            return Open(path, FILE_LIST_DIRECTORY | READ_CONTROL | FILE_READ_ATTRIBUTES | SYNCHRONIZE, FILE_SHARE_READ | FILE_SHARE_WRITE, out error);
         }
 
         /// <summary>A handle that may rename or delete the object at the path.</summary>
