@@ -90,7 +90,7 @@ namespace WindowsPrivacy.Core
         static extern bool CreateDirectoryW(string path, ref SECURITY_ATTRIBUTES security);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern bool MoveFileExW(string from, string to, int flags);
+        internal static extern bool MoveFileExW(string from, string to, int flags);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool QueryFullProcessImageNameW(IntPtr process, int flags, StringBuilder name, ref int size);
@@ -130,10 +130,10 @@ namespace WindowsPrivacy.Core
             ref TOKEN_PRIVILEGES state, int size, IntPtr previous, IntPtr returned);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern IntPtr OpenSCManagerW(string machine, string database, uint access);
+        internal static extern IntPtr OpenSCManagerW(string machine, string database, uint access);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern IntPtr OpenServiceW(IntPtr scm, string name, uint access);
+        internal static extern IntPtr OpenServiceW(IntPtr scm, string name, uint access);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool ChangeServiceConfigW(IntPtr service, uint type, uint start, uint errorControl,
@@ -142,8 +142,11 @@ namespace WindowsPrivacy.Core
         [DllImport("advapi32.dll", SetLastError = true)]
         static extern bool ChangeServiceConfig2W(IntPtr service, int level, ref int info);
 
+        [DllImport("advapi32.dll", SetLastError = true)]
+        internal static extern bool DeleteService(IntPtr service);
+
         [DllImport("advapi32.dll")]
-        static extern bool CloseServiceHandle(IntPtr handle);
+        internal static extern bool CloseServiceHandle(IntPtr handle);
 
         [DllImport("dwmapi.dll")]
         static extern int DwmGetWindowAttribute(IntPtr hwnd, int attribute, out int value, int size);

@@ -24,18 +24,6 @@ namespace WindowsPrivacy.Core
         private const uint DELETE = 0x00010000;
         private const int ERROR_SERVICE_MARKED_FOR_DELETE = 1072;
 
-        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern IntPtr OpenSCManager(string machineName, string databaseName, uint access);
-
-        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern IntPtr OpenService(IntPtr scm, string serviceName, uint access);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool DeleteService(IntPtr service);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool CloseServiceHandle(IntPtr handle);
-
         public static LeftoverResult Remove(EnvironmentFindings env, List<string> names, string dataDir, Logger log)
         {
             // Only what the scan itself reported as left behind may be touched.
@@ -139,11 +127,11 @@ namespace WindowsPrivacy.Core
         /// <summary>Deletes the service through the SCM. True when it goes only at the next restart.</summary>
         private static bool Delete(string name)
         {
-            IntPtr scm = OpenSCManager(null, null, SC_MANAGER_CONNECT);
+            IntPtr scm = NativeMethods.OpenSCManagerW(null, null, SC_MANAGER_CONNECT);
             if (scm == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error());
             try
             {
-                IntPtr svc = OpenService(scm, name, DELETE);
+                IntPtr svc = NativeMethods.OpenServiceW(scm, name, DELETE);
                 if (svc == IntPtr.Zero)
                 {
                     int err = Marshal.GetLastWin32Error();
@@ -152,16 +140,16 @@ namespace WindowsPrivacy.Core
                 }
                 try
                 {
-                    if (!DeleteService(svc))
+                    if (!NativeMethods.DeleteService(svc))
                     {
                         int err = Marshal.GetLastWin32Error();
                         if (err == ERROR_SERVICE_MARKED_FOR_DELETE) return true;
                         throw new Win32Exception(err);
                     }
                 }
-                finally { CloseServiceHandle(svc); }
+                finally { NativeMethods.CloseServiceHandle(svc); }
             }
-            finally { CloseServiceHandle(scm); }
+            finally { NativeMethods.CloseServiceHandle(scm); }
             // The SCM removes the key once the last handle is gone and the service has stopped.
             using (var hklm = RegistryPath.OpenBase(RegistryHive.LocalMachine))
             using (var k = hklm.OpenSubKey(EnvironmentScan.ServicesKey + "\\" + name, false))
