@@ -36,9 +36,13 @@ namespace AlriNor.PrivacyProtector.Tests
                 Assert.Equal(2, rc);
                 Assert.StartsWith(L.F("cli.unknownLang", "xx", ""), unknown.Single());
 
-                List<string> about = RunCli(out rc, "/about", "/lang", "cs-CZ");
+                // The language step as Program.Main takes it before Cli.Run.
+                string chosenLang = L.Resolve("cs-CZ");
+                if (chosenLang != null) L.Lang = chosenLang;
+                string about = string.Join("\n", RunCli(out rc, "/about", "/lang", "cs-CZ"));
                 Assert.Equal(0, rc);
-                Assert.Contains(L.In("cs", "about.licenseHead"), string.Join("\n", about));
+                Assert.Contains(L.In("cs", "about.license1"), about);
+                Assert.DoesNotContain(L.In("en", "about.license1"), about);
             }
             finally { L.Lang = "en"; }
         }

@@ -22,7 +22,7 @@ namespace WindowsPrivacy.Core
 
         static RegistryKey Open(RegistryKey root, ResolvedRegPath rp, RegistryRights rights)
         {
-            return root.OpenSubKey(rp.SubKey, RegistryKeyPermissionCheck.Default, rights);
+            return root.OpenSubKey(rp.SubKey, RegistryKeyPermissionCheck.ReadWriteSubTree, rights);
         }
 
         /// <summary>
