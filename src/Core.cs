@@ -97,7 +97,7 @@ namespace WindowsPrivacy.Core
                              rp.Hive == RegistryHive.Users        ? (UIntPtr)0x80000003 :
                                                                     (UIntPtr)0x80000001;
             IntPtr h;
-            int rc = RegOpenKeyEx(parent, rp.SubKey, 0, KEY_READ | ACCESS_SYSTEM_SECURITY, out h);
+            int rc = RegOpenKeyEx(parent, rp.SubKey, 0, KEY_READ | ACCESS_SYSTEM_SECURITY | KEY_WOW64_64KEY, out h);
             if (rc != 0) throw new Win32Exception(rc);
             return RegistryKey.FromHandle(new Microsoft.Win32.SafeHandles.SafeRegistryHandle(h, true),
                                           RegistryView.Registry64);
@@ -297,7 +297,7 @@ namespace WindowsPrivacy.Core
             {
                 bool stateSafe = true;
                 try { if (ruleAdded) RemoveRule(rp); }
-                catch (Exception ex) { removeErr = ex.Message; }
+                catch (Exception ex) { removeErr = ex.Message; stateSafe = false; }
                 try { if (policyChanged) { SetPolicy(origPolicy); } }
                 catch (Exception ex) { removeErr = ex.Message; stateSafe = false; }
                 // The state file is the recovery record. If the policy could

@@ -219,15 +219,16 @@ namespace WindowsPrivacy
                     }
                     rec.Preset = PresetOf(catalog, sys, rec.Selected);
                     rec.LastLang = L.StorableLang ?? rec.LastLang;
+                    bool recorded = true;
                     try { rec.Save(profilePath, includeApplied: true); }
-                    catch (Exception ex) { o.WriteLine(L.F("ui.profileSaveFailed", ex.Message)); }
+                    catch (Exception ex) { o.WriteLine(L.F("ui.profileSaveFailed", ex.Message)); recorded = false; }
 
                     string per = Report.BuildOutcomes(outcome);
                     if (per.Length > 0) { o.WriteLine(); o.WriteLine(per); }
                     int ok = outcome.Count(x => x.Kind == OutcomeKind.Done);
                     int bad = outcome.Count(x => x.IsProblem);
                     o.WriteLine(bad == 0 ? L.F(apply ? "ui.applyDone" : "ui.revertDone", ok) : L.F("ui.applyProblems", ok, bad));
-                    return bad > 0 ? 1 : 0;
+                    return bad > 0 || !recorded ? 1 : 0;
                 }
                 default:
                     o.WriteLine(Help());
@@ -282,7 +283,7 @@ namespace WindowsPrivacy
         {
             unreadable = false;
             try { return DataFolder.LoadProfile(path, isAdmin); }
-            catch (Exception ex) { log.Warn(L.F("diag.generic", ex is IOException ? ex.Message : path + ": " + ex.Message)); unreadable = ex is IOException; return null; }
+            catch (Exception ex) { log.Warn(L.F("diag.generic", ex is IOException ? ex.Message : path + ": " + ex.Message)); unreadable = ex is IOException || ex is UnauthorizedAccessException; return null; }
         }
 
         // Selection source in CLI order: --all, --profile, --preset, saved selection, fall back to Recommended.

@@ -357,9 +357,11 @@ namespace WindowsPrivacy
                 if (_busy) return;
                 await LeftoverUi.RunAsync(this, _s, f, busy =>
                 {
+                    _acting = busy;   // die Bereinigung schreibt: Schließen fragt nach (OnClosing)
                     if (busy) ShowBusy(L.T("leftover.working"), true);
                     else HideBusy();
                 });
+                if (_closeAfterBusy) { Close(); return; }
                 Render();
             };
             var stack = new StackPanel();

@@ -225,6 +225,7 @@ namespace WindowsPrivacy.Core
                 .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
             sys.CurrentUserSid = id.User?.Value;
             sys.CurrentUserName = id.Name;
+            id.Dispose();
 
             // Čí HKCU se má prohlížet a upravovat. Běží-li program jako správce, je id.User někdy správcův SID,
             // který se do skutečného uživatele nepromítne; pak se zjišťuje podle toho, do čí relace pasuje explorer.exe.

@@ -111,7 +111,7 @@ namespace WindowsPrivacy
             {
                 s.Log.Warn(L.F("diag.generic",
                     ex is System.IO.IOException ? ex.Message : s.ProfilePath + ": " + ex.Message));
-                s.ProfileUnreadable = ex is System.IO.IOException; // locked: do not overwrite
+                s.ProfileUnreadable = ex is System.IO.IOException || ex is UnauthorizedAccessException; // locked or denied: do not overwrite
             }
             s.ProfileExisted = prof != null;
             s.Profile = prof ?? new Profile();

@@ -181,7 +181,9 @@ namespace WindowsPrivacy.Core
                 errors.Count > 0 ? string.Join(" ", errors)
                 : r.Err.Trim().Length > 0 ? r.Err.Trim()
                 : afterErr);
-            failed.ValueAfter = L.T("appx.installed");
+            PkgState now;   // unknown when the query after removal failed
+            failed.ValueAfter = after == null || !after.TryGetValue(a.Package, out now) ? null
+                : now.Installed ? L.T("appx.installed") : L.T("appx.provisioned");
             return failed;
         }
 

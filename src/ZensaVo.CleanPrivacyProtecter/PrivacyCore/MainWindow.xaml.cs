@@ -635,6 +635,7 @@ namespace WindowsPrivacy
             var result = await LeftoverUi.RunAsync(this, _session, fvm.F, busy =>
             {
                 Busy = busy;
+                _changing = busy;   // a leftover fix writes: closing asks, as for apply/revert
                 ProgressIndeterminate = busy;
                 if (busy) StatusLine = L.T("leftover.working");
             });
