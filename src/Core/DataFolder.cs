@@ -149,7 +149,7 @@ namespace WindowsPrivacy.Core
             string legacyDir = null, List<SafeFileHandle> keep = null,
             IAsideRecord record = null)
         {
-            var full0 = full.ToList();
+            var fullList = full.ToList();
             var asides = record ?? new RegistryAsideRecord();
             var store = record ?? new DoubleAsideRecord(dataDir);
             var opened = new List<SafeFileHandle>();
@@ -160,14 +160,14 @@ namespace WindowsPrivacy.Core
                     System.Globalization.CultureInfo.InvariantCulture);
                 // The parent folder first: the aside has to go there, and the old container may be
                 // right above it.
-                try { opened.Add(EnsureFolder(parent, stamp, owner, full0, read, trustedOwners, infos, asides)); }
+                try { opened.Add(EnsureFolder(parent, stamp, owner, fullList, read, trustedOwners, infos, asides)); }
                 catch (FolderException ex) { problems.Add(Unsafe(ex)); return false; }
                 IDisposable guard = null;
                 try { guard = LockFile.TryAcquire(Path.Combine(parent, "." + Path.GetFileName(dataDir) + ".lock"), TimeSpan.FromSeconds(3)); }
                 catch (Exception) { }
                 try
                 {
-                    try { opened.Add(EnsureFolder(dataDir, stamp, owner, full0, read, trustedOwners, infos, asides)); }
+                    try { opened.Add(EnsureFolder(dataDir, stamp, owner, fullList, read, trustedOwners, infos, asides)); }
                     catch (FolderException ex) { problems.Add(Unsafe(ex)); return false; }
                     try { TakeOver(dataDir, writers, legacyDir, store, problems); }
                     catch (Exception ex) { problems.Add(L.F("diag.generic", ex.Message)); }
@@ -253,7 +253,7 @@ namespace WindowsPrivacy.Core
                         }
                         catch (NameTakenException taken)
                         {
-                            // Another service holds this very season and still has the name passed
+                            // Another service holds this very stamp and still has the name passed
                             // on to it. Look again instead of giving up on a folder that it is about
                             // to create anyway.
                             if (attempt >= 5) throw new IOException(taken.Message);
@@ -326,10 +326,10 @@ namespace WindowsPrivacy.Core
             try
             {
                 uint attr;
-                DateTime wrote;
-                if (NativeMethods.GetInfo(s, out attr, out id, out wrote) &&
-                    (attr & 0x10u) != 0 &&
-                    (attr & 0x400u) == 0)
+                DateTime created;
+                if (NativeMethods.GetInfo(s, out attr, out id, out created) &&
+                    (attr & (uint)FileAttributes.Directory) != 0 &&
+                    (attr & (uint)FileAttributes.ReparsePoint) == 0)
                 {
                     var sec = new DirectorySecurity();
                     sec.SetSecurityDescriptorBinaryForm(NativeMethods.SecurityOf(s));
@@ -349,16 +349,15 @@ namespace WindowsPrivacy.Core
                 if (s == null) return null;
                 string id;
                 uint attr;
-                DateTime wrote;
-                return NativeMethods.GetInfo(s, out attr, out id, out wrote) ? id : null;
+                DateTime created;
+                return NativeMethods.GetInfo(s, out attr, out id, out created) ? id : null;
             }
         }
 
         // Renames the folder by what answers to the name at that moment; keeps the record (by id)
-        // only if the rename itself succeeded — a record without a rename cannot return (§17.3).
+        // only if the rename itself succeeded — a record without a rename cannot return.
         static bool MoveAside(string from, string to, IAsideRecord record)
         {
-            const int ERROR_LOCK_VIOLATION = 33;
             int retry = 0;
             while (true)
             {
@@ -367,8 +366,8 @@ namespace WindowsPrivacy.Core
                 {
                     if (s != null)
                     {
-                        string id; uint attr; DateTime wrote;
-                        if (!NativeMethods.GetInfo(s, out attr, out id, out wrote) || !NativeMethods.IsUsableId(id))
+                        string id; uint attr; DateTime created;
+                        if (!NativeMethods.GetInfo(s, out attr, out id, out created) || !NativeMethods.IsUsableId(id))
                             throw new IOException(L.F("ui.asideRecordFailed", from));
                         record.Add(to, id);
                         err = NativeMethods.RenameByHandle(s, to);
@@ -380,7 +379,7 @@ namespace WindowsPrivacy.Core
                 if (err == 183) throw new NameTakenException(to);
                 // A holder may only have had read access, in which case the rename keeps coming
                 // back as access denied for a while even when the object itself is ours.
-                bool busy = err == 32 || err == 5 || err == ERROR_LOCK_VIOLATION;
+                bool busy = err == ERROR_SHARING_VIOLATION || err == 5 || err == ERROR_LOCK_VIOLATION;
                 if (!busy || retry >= 9) throw new IOException(from + ": " + new Win32Exception(err).Message);
                 System.Threading.Thread.Sleep(300);
                 retry++;
@@ -445,7 +444,7 @@ namespace WindowsPrivacy.Core
             return sources;
         }
 
-        // Only asides that carry a 14-digit season: that is our own rename format. Another product's
+        // Only asides that carry a 14-digit stamp: that is our own rename format. Another product's
         // "WindowsPrivacy.unsecured_*" folder matches the prefix too and gets left alone.
         static IEnumerable<KeyValuePair<string, string>> Asides(string dir, string name)
         {
@@ -520,7 +519,7 @@ namespace WindowsPrivacy.Core
             catch (Exception) { }
         }
 
-        // Someone else's file is never touched, destroyed or moved away (§17). Returns whether the
+        // Someone else's file is never touched, destroyed or moved away. Returns whether the
         // read is to be retried at the next start: only sharing and lock violations are temporary.
         static bool Report(Exception ex, string name, string source, List<string> problems, List<string> record)
         {

@@ -357,7 +357,7 @@ namespace WindowsPrivacy.Core
                 if (h == null) return;
                 uint attributes; string id; DateTime creation;
                 if (!GetInfo(h, out attributes, out id, out creation) || !IsUsableId(id) || id != fileId
-                    || (attributes & 0x10) == 0)
+                    || (attributes & (uint)System.IO.FileAttributes.Directory) == 0)
                     return;
                 byte delete = 1;
                 SetFileInformationByHandle(h, FileDispositionInfo, ref delete, 1);

@@ -243,8 +243,7 @@ namespace WindowsPrivacy.Core
 
                 if (policyChanged)
                 {
-                    uint newPolicy = origPolicy | POLICY_AUDIT_EVENT_SUCCESS;
-                    SetPolicy(newPolicy);
+                    SetPolicy(origPolicy | POLICY_AUDIT_EVENT_SUCCESS);
                 }
 
                 using (var k = OpenForSacl(rp))
@@ -309,13 +308,13 @@ namespace WindowsPrivacy.Core
             int windowSeconds = (int)Math.Min(seconds,
                                    Math.Round((DateTime.UtcNow - start).TotalSeconds));
 
-            string kernelDetectionError = null;
+            string eventReadError = null;
             List<WriteEvent> events;
             try
             {
                 events = ReadEvents(rp.KernelName(currentUserSid), valueName, start);
             }
-            catch (Exception ex) { events = new List<WriteEvent>(); kernelDetectionError = ex.Message; }
+            catch (Exception ex) { events = new List<WriteEvent>(); eventReadError = ex.Message; }
 
             var sb = new StringBuilder();
             if (events.Count > 0)
@@ -344,9 +343,9 @@ namespace WindowsPrivacy.Core
                 sb.AppendLine(L.T("audit.valueHistory"));
                 foreach (string line in observed) sb.AppendLine("    " + line);
             }
-            if (kernelDetectionError != null)
+            if (eventReadError != null)
             {
-                sb.AppendLine(L.F("diag.generic", kernelDetectionError));
+                sb.AppendLine(L.F("diag.generic", eventReadError));
             }
             if (removeErr != null)
             {
@@ -435,10 +434,10 @@ namespace WindowsPrivacy.Core
                         int pid = 0;
                         if (!string.IsNullOrEmpty(pidText))
                         {
-                            int p2;
+                            int parsed;
                             if (pidText.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                                 pid = Convert.ToInt32(pidText.Substring(2), 16);
-                            else if (Int32.TryParse(pidText, out p2)) pid = p2;
+                            else if (Int32.TryParse(pidText, out parsed)) pid = parsed;
                         }
 
                         result.Add(new WriteEvent

@@ -121,9 +121,9 @@ namespace WindowsPrivacy.Core
         static bool OnlyAdministratorsWriteNextTo(string file, ICollection<SecurityIdentifier> admins)
         {
             string dir = Path.GetDirectoryName(file);
-            int opening;
+            int error;
             // Held for the whole listing and comparison.
-            using (var folder = NativeMethods.OpenHeld(dir, out opening))
+            using (var folder = NativeMethods.OpenHeld(dir, out error))
             {
                 if (folder == null || !IsRealFolder(folder)) return false;
                 var folderSecurity = new DirectorySecurity();
@@ -139,29 +139,29 @@ namespace WindowsPrivacy.Core
             }
         }
 
-        static bool SameContent(Stream a, Stream current)
+        static bool SameContent(Stream first, Stream second)
         {
-            if (a.Length != current.Length) return false;
-            a.Position = 0; current.Position = 0;
-            var baA = new byte[81920];
-            var baB = new byte[81920];
+            if (first.Length != second.Length) return false;
+            first.Position = 0; second.Position = 0;
+            var firstBuffer = new byte[81920];
+            var secondBuffer = new byte[81920];
             while (true)
             {
-                int read = a.Read(baA, 0, baA.Length);
+                int read = first.Read(firstBuffer, 0, firstBuffer.Length);
                 if (read == 0)
                 {
                     // The first stream has ended; the second must end too.
-                    return current.Read(baB, 0, 1) == 0;
+                    return second.Read(secondBuffer, 0, 1) == 0;
                 }
                 int filled = 0;
                 while (filled < read)
                 {
-                    int r = current.Read(baB, filled, read - filled);
+                    int r = second.Read(secondBuffer, filled, read - filled);
                     if (r <= 0) return false;
                     filled += r;
                 }
                 for (int i = 0; i < read; i++)
-                    if (baA[i] != baB[i]) return false;
+                    if (firstBuffer[i] != secondBuffer[i]) return false;
             }
         }
 
@@ -196,15 +196,15 @@ namespace WindowsPrivacy.Core
                 s.Folder = RealFolder(root, OwnSecurity());
                 if (s.Folder == null) throw Unusable(root);
                 // A folder left in place with a foreign ACL is removed and created again.
-                string wrap = Why(s.Folder);
-                if (wrap != null)
+                string reason = Why(s.Folder);
+                if (reason != null)
                 {
                     s.Folder.Dispose(); s.Folder = null;
                     Remove(root);
                     s.Folder = RealFolder(root, OwnSecurity());
                     if (s.Folder == null) throw Unusable(root);
-                    wrap = Why(s.Folder);
-                    if (wrap != null) throw Unusable(root + " (" + wrap + ")");
+                    reason = Why(s.Folder);
+                    if (reason != null) throw Unusable(root + " (" + reason + ")");
                 }
 
                 // Older copies are removed before a new name is chosen.
@@ -212,7 +212,7 @@ namespace WindowsPrivacy.Core
                 catch (Exception) { }
 
                 string guid = Guid.NewGuid().ToString("N");
-                string name = guid + "_AlriNor.PrivacyProtector.exe", hash = null;
+                string name = guid + "_AlriNor.PrivacyProtector.exe", writtenId = null;
                 s.Path = Path.Combine(root, name);
                 uint attrs; DateTime creation;
                 using (var source = Open(StartPath, StartKey))
@@ -222,16 +222,16 @@ namespace WindowsPrivacy.Core
                         exists = true;
                         source.CopyTo(copy);
                         copy.Flush(true);
-                        NativeMethods.GetInfo(copy.SafeFileHandle, out attrs, out hash, out creation);
+                        NativeMethods.GetInfo(copy.SafeFileHandle, out attrs, out writtenId, out creation);
                     }
                 }
                 s.Copy = OpenCopy(s.Path);
 
                 // The object that was written is the object that is started: its file id and its
                 // real path are checked against what the creation produced.
-                string opened;
-                bool verified = NativeMethods.GetInfo(s.Copy.SafeFileHandle, out attrs, out opened, out creation)
-                    && (!NativeMethods.IsUsableId(hash) || opened == hash);
+                string openedId;
+                bool verified = NativeMethods.GetInfo(s.Copy.SafeFileHandle, out attrs, out openedId, out creation)
+                    && (!NativeMethods.IsUsableId(writtenId) || openedId == writtenId);
                 string real = NativeMethods.RealPath(s.Folder);
                 s.RealPath = NativeMethods.RealPath(s.Copy.SafeFileHandle);
                 if (!verified || s.RealPath == null || real == null || !string.Equals(s.RealPath, Path.Combine(real, name), StringComparison.OrdinalIgnoreCase))
@@ -277,13 +277,13 @@ namespace WindowsPrivacy.Core
             for (int attempt = 0; attempt < 3; attempt++)
             {
                 if (Exists(dir) && !IsRealFolder(dir)) Remove(dir);
-                int opening;
-                if (security != null) NativeMethods.CreateFolder(dir, security, out opening);
+                int error;
+                if (security != null) NativeMethods.CreateFolder(dir, security, out error);
                 else {
                     try { Directory.CreateDirectory(dir); }
                     catch (Exception) { }
                 }
-                var held = NativeMethods.OpenHeld(dir, out opening);
+                var held = NativeMethods.OpenHeld(dir, out error);
                 if (held != null)
                 {
                     // One handle for both questions: the folder handed back is the object checked.
@@ -303,8 +303,8 @@ namespace WindowsPrivacy.Core
         {
             try { Directory.CreateDirectory(dir); }
             catch (Exception) { }
-            int opening;
-            var held = NativeMethods.OpenHeld(dir, out opening);
+            int error;
+            var held = NativeMethods.OpenHeld(dir, out error);
             // Same single-handle contract as RealFolder.
             if (held == null) return null;
             if (IsRealFolder(held)) return held;
@@ -371,7 +371,7 @@ namespace WindowsPrivacy.Core
         {
             uint attrs; string fileId; System.DateTime creation;
             return NativeMethods.GetInfo(h, out attrs, out fileId, out creation)
-                && (attrs & 0x10) != 0 && (attrs & 0x400) == 0;
+                && (attrs & (uint)FileAttributes.Directory) != 0 && (attrs & (uint)FileAttributes.ReparsePoint) == 0;
         }
 
         /// <summary>
