@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace WindowsPrivacy.Core
 {
-    // Per-run inputs and the result of measuring one action.
+    // Per-run inputs of the handlers.
     public class EngineContext
     {
         public SystemInfo Sys { get; set; }

@@ -58,7 +58,7 @@ namespace WindowsPrivacy.Core
             if (string.IsNullOrEmpty(a.Since)) return true;      // ohne Versionsangabe: immer Soll
             string current = null;
             AppliedVersions?.TryGetValue(item.Id, out current);
-            if (!Version.TryParse(current ?? "2026.11.3", out var cv)) cv = new Version(0, 0);
+            if (!Version.TryParse(current ?? Profile.LegacyCatalogVersion, out var cv)) cv = new Version(0, 0);
             return Version.TryParse(a.Since, out var sv) && sv <= cv;
         }
 
@@ -67,10 +67,10 @@ namespace WindowsPrivacy.Core
         public List<ItemState> Detect(IList<CatalogItem> items, ICollection<string> appliedBefore,
             Action<int, int> progress = null)
         {
-            var appx = items.Where(i => Ctx.Sys.Applies(i)).SelectMany(i => i.Actions).ToList();
+            var applicable = items.Where(i => Ctx.Sys.Applies(i)).SelectMany(i => i.Actions).ToList();
             foreach (var h in _handlers.Values)
             {
-                var mine = appx.Where(a => a.Type == h.Type).ToList();
+                var mine = applicable.Where(a => a.Type == h.Type).ToList();
                 if (mine.Count == 0) continue;
                 try { h.BeginSession(Ctx, mine); }
                 catch (Exception e) { Ctx.Log?.Warn(h.Type + ": " + e.Message); }

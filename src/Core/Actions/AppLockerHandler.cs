@@ -82,8 +82,8 @@ namespace WindowsPrivacy.Core
                 if (srp != null)
                 {
                     string guid = a.Name.Trim('{', '}');
-                    using (var set = srp.OpenSubKey(guid, false) ?? srp.OpenSubKey("{" + guid + "}", false))
-                        val = (set == null) ? null : set.GetValue("Value") as string;
+                    using (var ruleKey = srp.OpenSubKey(guid, false) ?? srp.OpenSubKey("{" + guid + "}", false))
+                        val = (ruleKey == null) ? null : ruleKey.GetValue("Value") as string;
                 }
                 AppLockerPolicyXml.ReadRegistryState(mode, val, a.Package,
                     out enforced, out auditOnly, out hasRule);
@@ -245,7 +245,7 @@ namespace WindowsPrivacy.Core
             catch (FormatException fx) { return Outcome(a, OutcomeKind.Failed, fx.Message); }
 
             // Zálohu jen když jsme něco opravdu změnili.
-            if (!info.AlreadyPresent || info.OriginalMode != "Enabled")
+            if (!info.AlreadyPresent || info.OriginalMode != AppLockerPolicyXml.Enabled)
                 ctx.Backup.RecordIfAbsent(BackupKey(a), new BackupEntry
                 {
                     Existed = info.HadRules, Kind = "AppLocker", Value = info.OriginalMode,

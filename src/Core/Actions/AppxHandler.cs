@@ -22,7 +22,6 @@ namespace WindowsPrivacy.Core
         {
             public bool Installed;
             public bool Provisioned;
-            public PkgState() { }
         }
 
         private Dictionary<string, PkgState> _cache;
@@ -84,13 +83,13 @@ namespace WindowsPrivacy.Core
         /// otherwise under <c>HKU\&lt;SID&gt;_Classes</c>.</summary>
         private static RegistryKey UserRepository(SystemInfo sys)
         {
-            using (var roots = sys.TargetIsCurrentUser || string.IsNullOrEmpty(sys.TargetUserSid)
+            using (var root = sys.TargetIsCurrentUser || string.IsNullOrEmpty(sys.TargetUserSid)
                 ? RegistryPath.OpenBase(RegistryHive.CurrentUser)
                 : RegistryPath.OpenBase(RegistryHive.Users))
             {
                 if (sys.TargetIsCurrentUser || string.IsNullOrEmpty(sys.TargetUserSid))
-                    return roots.OpenSubKey(@"Software\Classes\" + RepositoryKey, false);
-                return roots.OpenSubKey(sys.TargetUserSid + @"_Classes\" + RepositoryKey, false);
+                    return root.OpenSubKey(@"Software\Classes\" + RepositoryKey, false);
+                return root.OpenSubKey(sys.TargetUserSid + @"_Classes\" + RepositoryKey, false);
             }
         }
 

@@ -9,7 +9,7 @@ namespace WindowsPrivacy.Core {
     /// </summary>
     public class FirewallHandler : ActionHandler {
         public override string Type => "firewall";
-        public const  string Group  = "AlriNor Privacy Protector";
+        public const  string Group  = Brand.FirewallGroup;
 
         const int NET_FW_RULE_DIR_OUT    = 2;
         const int NET_FW_ACTION_BLOCK    = 0;
@@ -69,7 +69,7 @@ namespace WindowsPrivacy.Core {
 
         public override ActionOutcome Apply(ActionDef a, EngineContext ctx) {
             if (!ctx.Sys.Applies(a)) {
-                // Shouldn't happen for a node-gated Block, but never throw out of Apply.
+                // Shouldn't happen for a Block, but never throw out of Apply.
                 return Outcome(a, OutcomeKind.Skipped, L.T("na.os"));
             }
             bool backedUp = false;

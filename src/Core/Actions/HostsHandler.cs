@@ -136,7 +136,7 @@ namespace WindowsPrivacy.Core
             return Remove(a, ctx, false);
         }
 
-        ActionOutcome Remove(ActionDef a, EngineContext ctx, bool original)
+        ActionOutcome Remove(ActionDef a, EngineContext ctx, bool restoreOriginal)
         {
             if (!ctx.Sys.Applies(a)) return Outcome(a, OutcomeKind.Skipped, L.T("na.os"));
             try
@@ -144,7 +144,7 @@ namespace WindowsPrivacy.Core
                 var f = Read(ctx.HostsPath);
                 int removed = f.Ours.RemoveAll(d => a.Domains.Contains(d, StringComparer.OrdinalIgnoreCase));
                 var backup = ctx.Backup.Get(BackupKey);
-                bool restore = original && removed > 0 && f.Ours.Count == 0 && backup != null;
+                bool restore = restoreOriginal && removed > 0 && f.Ours.Count == 0 && backup != null;
                 if (restore) AtomicFile.WriteText(ctx.HostsPath, backup.Value ?? "");
                 else if (removed > 0) Write(ctx.HostsPath, f);
                 if (f.Ours.Count == 0) ctx.Backup.Remove(BackupKey);

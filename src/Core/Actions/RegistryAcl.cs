@@ -45,24 +45,24 @@ namespace WindowsPrivacy.Core
                         Value = key.GetAccessControl(Saved).GetSecurityDescriptorSddlForm(Saved)
                     });
                 }
-                RegistryKey dacl;
-                try { dacl = Open(root, rp, RegistryRights.ReadPermissions | RegistryRights.ChangePermissions); }
+                RegistryKey aclKey;
+                try { aclKey = Open(root, rp, RegistryRights.ReadPermissions | RegistryRights.ChangePermissions); }
                 catch (Exception ex) when (ex is SecurityException || ex is UnauthorizedAccessException)
                 {
                     // The owner may always change the DACL.
-                    using (var own = Open(root, rp, RegistryRights.TakeOwnership))
+                    using (var ownerKey = Open(root, rp, RegistryRights.TakeOwnership))
                     {
                         var owner = new RegistrySecurity();
                         owner.SetOwner(admins);
-                        own.SetAccessControl(owner);
+                        ownerKey.SetAccessControl(owner);
                     }
-                    dacl = Open(root, rp, RegistryRights.ReadPermissions | RegistryRights.ChangePermissions);
+                    aclKey = Open(root, rp, RegistryRights.ReadPermissions | RegistryRights.ChangePermissions);
                 }
-                using (dacl)
+                using (aclKey)
                 {
-                    var sec = dacl.GetAccessControl(AccessControlSections.Access);
+                    var sec = aclKey.GetAccessControl(AccessControlSections.Access);
                     sec.AddAccessRule(new RegistryAccessRule(admins, RegistryRights.ReadKey | RegistryRights.WriteKey, AccessControlType.Allow));
-                    dacl.SetAccessControl(sec);
+                    aclKey.SetAccessControl(sec);
                 }
             }
             return true;
