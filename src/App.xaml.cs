@@ -87,24 +87,24 @@ namespace WindowsPrivacy
         {
             var s = new AppSession { Catalog = catalog, Sys = sys };
             // data folder for backup, log and profile
-            string deviceData = EngineContext.DefaultDataDir;
+            string dataDir = EngineContext.DefaultDataDir;
             s.Log = new Logger(DataFolder.LogDir(sys.IsAdmin));
             foreach (var note in DataFolder.StartupNotes) s.Log.Warn(note);
             // refresh the installed copy before anything else
-            if (sys.IsAdmin && !DataFolder.Refuses(deviceData))
+            if (sys.IsAdmin && !DataFolder.Refuses(dataDir))
             {
                 bool persistent;
-                var tnote = WatchTask.UpdateInstalledCopy(RunningFile.StartPath, out persistent);
-                if (tnote != null) { if (persistent) s.Log.Warn(tnote); else s.Log.Info(tnote); }
+                var updateNote = WatchTask.UpdateInstalledCopy(RunningFile.StartPath, out persistent);
+                if (updateNote != null) { if (persistent) s.Log.Warn(updateNote); else s.Log.Info(updateNote); }
             }
-            string storewarn;
-            BackupStore bstore = DataFolder.OpenBackup(deviceData, sys.IsAdmin, out storewarn);
-            if (storewarn != null) s.Log.Error(storewarn);
+            string backupProblem;
+            BackupStore backup = DataFolder.OpenBackup(dataDir, sys.IsAdmin, out backupProblem);
+            if (backupProblem != null) s.Log.Error(backupProblem);
             s.Ctx = new EngineContext {
-                Sys = sys, DataDir = deviceData, Log = s.Log, Backup = bstore
+                Sys = sys, DataDir = dataDir, Log = s.Log, Backup = backup
             };
             s.Engine = new PrivacyEngine(catalog, s.Ctx);
-            s.ProfilePath = Profile.DefaultPath(deviceData);
+            s.ProfilePath = Profile.DefaultPath(dataDir);
             Profile prof = null;
             try { prof = DataFolder.LoadProfile(s.ProfilePath, sys.IsAdmin); }
             catch (Exception ex)
@@ -128,7 +128,7 @@ namespace WindowsPrivacy
             // an explicitly chosen language is kept in the profile
             // ('qps-ploc' itself is never one to save)
             var langArg = L.Resolve(langOverride);
-            if (langChosen && langArg != null && langArg != "qps-ploc") s.Profile.Lang = langArg;
+            if (langChosen && langArg != null && langArg != L.PseudoTag) s.Profile.Lang = langArg;
             return s;
         }
 
@@ -137,7 +137,7 @@ namespace WindowsPrivacy
         {
             Profile.Lang = lang;
             if (!UserPrefs.SetLang(Sys, lang))
-                Log.Warn(L.F("ui.profileSaveFailed", "HKCU\\Software\\AlriNor\\PrivacyProtector"));
+                Log.Warn(L.F("ui.profileSaveFailed", Brand.UserRegistryKey));
         }
 
         // profile write with the state recorded by the last pass

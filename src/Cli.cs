@@ -123,7 +123,7 @@ namespace WindowsPrivacy
             if (backupProblem != null) log.Error(backupProblem);
             EngineContext ctx = new EngineContext { Sys = sys, DataDir = dataDir, Log = log, Backup = backup };
             PrivacyEngine engine = new PrivacyEngine(catalog, ctx);
-            string profilePath = Profile.DefaultPath(dataDir);              // data.json lives in that folder too
+            string profilePath = Profile.DefaultPath(dataDir);              // watch_state.json lives in that folder too
             Profile saved = TryLoad(profilePath, log, sys.IsAdmin, out bool profileUnreadable);   // scan works read-only
             if (saved != null) engine.AppliedVersions = saved.AppliedVersions;   // `apply` then prunes hardened knobs (e.g. the firewall rules) it re-adds
 
@@ -198,17 +198,17 @@ namespace WindowsPrivacy
                         rec.RecordApplied(outcome, catalog.Version, byUser: true);
                         // Items already in effect, except irreversible ones.
                         rec.RecordHolding(pre.Where(s => s.Status == ItemStatus.Applied && s.Item.Risk != "irreversible").Select(s => s.Item.Id), catalog.Version);
-                        // Everything chosen in this batch, including items already in effect (so data.json describes what the machine has).
+                        // Everything chosen in this batch, including items already in effect (so profile.json describes what the machine has).
                         rec.Selected = rec.Selected.Union(batchIds, StringComparer.OrdinalIgnoreCase).ToList();
                         // A knob the user switched on whose work succeeded (or which was already fine
-                        // before) is no longer "off by choice" – so data.json stops naming it once it
+                        // before) is no longer "off by choice" – so watch_state.json stops naming it once it
                         // is in effect. ACL-failed / errored knobs keep it (they were not completed).
-                        var rewhite = outcome.Where(x => x.Item != null)
+                        var reapplied = outcome.Where(x => x.Item != null)
                             .GroupBy(x => x.Item.Id)
                             .Where(g => g.All(x => !x.IsProblem))
                             .Select(g => g.Key)
                             .ToList();
-                        WatchState.ReappliedInFile(dataDir, rewhite, log, DataFolder.WritersFor(sys.IsAdmin));
+                        WatchState.ReappliedInFile(dataDir, reapplied, log, DataFolder.WritersFor(sys.IsAdmin));
                     }
                     else
                     {
@@ -238,7 +238,7 @@ namespace WindowsPrivacy
 
         static string Help()
         {
-            return (L.T("cli.help") + "\n" + L.F("cli.languages", LanguageList()) + "\n" + L.F("cli.newVersions", Brand.WebPage(L.Lang, "privacy-protector"))).Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
+            return (L.T("cli.help") + "\n" + L.F("cli.languages", LanguageList()) + "\n" + L.F("cli.newVersions", Brand.WebPage(L.Lang, Brand.ProductPath))).Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
         }
 
         // Supported interface language tags, e.g. "cs (Česky), de (Deutsch), …".

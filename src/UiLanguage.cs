@@ -92,11 +92,11 @@ namespace WindowsPrivacy
             var typeface = new Typeface(_font ?? SystemFonts.MessageFontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
             var culture = L.Culture;
             var main = Application.Current?.MainWindow;
-            double dip = main != null ? VisualTreeHelper.GetDpi(main).PixelsPerDip : 1.0;
+            double pixelsPerDip = main != null ? VisualTreeHelper.GetDpi(main).PixelsPerDip : 1.0;
             double widest = 0;
             foreach (var t in texts)
             {
-                var ft = new FormattedText(t ?? "", culture, FlowDirection.LeftToRight, typeface, fontSize, Brushes.Black, dip);
+                var ft = new FormattedText(t ?? "", culture, FlowDirection.LeftToRight, typeface, fontSize, Brushes.Black, pixelsPerDip);
                 widest = Math.Max(widest, ft.WidthIncludingTrailingWhitespace);
             }
             return widest;

@@ -92,7 +92,7 @@ public static class WatchRunner
             else state.Holding = state.Holding.Union(fixable, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
-        var fix = mode == "fix" && sys.IsAdmin && !bak.ReadOnly;
+        var fix = mode == Profile.WatchFix && sys.IsAdmin && !bak.ReadOnly;
         var plan = state.BeginRun(reverted, appliedNow, DateTime.Now);
         List<string> unstableLines;
         var messages = BuildMessages(catalog, plan, fix, out unstableLines);
@@ -107,9 +107,9 @@ public static class WatchRunner
         }
         if (fix && plan.ToFix.Count > byHand.Count)
         {
-            var window = plan.ToFix.Select(catalog.Find)
-                                   .Where(x => x != null && x.Risk != "irreversible").ToList();
-            outcomes = engine.Apply(window, null, true);
+            var fixItems = plan.ToFix.Select(catalog.Find)
+                                     .Where(x => x != null && x.Risk != "irreversible").ToList();
+            outcomes = engine.Apply(fixItems, null, true);
             profile.RecordApplied(outcomes, null, false);
             try { profile.Save(Profile.DefaultPath(dataDir), true); }
             catch (Exception e) { log.Warn(L.F("ui.profileSaveFailed", e.Message)); }
@@ -120,7 +120,7 @@ public static class WatchRunner
             // the hundreds on a busy machine and would print "fixed 321".
             var stillWrong = outcomes.Where(o => o.IsProblem && o.Item != null)
                                      .Select(o => o.Item.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count();
-            fixedLine = L.F("watch.fixed", window.Count - stillWrong, stillWrong);
+            fixedLine = L.F("watch.fixed", fixItems.Count - stillWrong, stillWrong);
             messages.Insert(0, fixedLine);
             if (unstable.Count > 0) messages.Add(UnstableMessage(catalog, unstable, true));
             try { states = engine.Detect(items, profile.Applied); }
@@ -148,11 +148,11 @@ public static class WatchRunner
                                                bool fixedMeanwhile)
     {
         if (!fixedMeanwhile) return revertedBefore;
-        var stillApplied = new HashSet<string>(
+        var notApplied = new HashSet<string>(
             statesNow.Where(s => s.Status != ItemStatus.Applied && s.Status != ItemStatus.NotApplicable)
                      .Select(s => s.Item.Id),
             StringComparer.OrdinalIgnoreCase);
-        return revertedBefore.Where(stillApplied.Contains).ToList();
+        return revertedBefore.Where(notApplied.Contains).ToList();
     }
 
     internal static string OpenArguments(Catalog catalog, SystemInfo sys, Profile profile,

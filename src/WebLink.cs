@@ -34,7 +34,7 @@ namespace WindowsPrivacy
             }
         }
 
-        public static void Support(Logger log, Window owner) { Open(Brand.WebPage(L.Lang, "support"), log, owner); }
+        public static void Support(Logger log, Window owner) { Open(Brand.WebPage(L.Lang, Brand.SupportPath), log, owner); }
 
         public static void Product(Logger log, Window owner) { Open(Brand.ProductPage(L.Lang, Report.Version), log, owner); }
 
@@ -134,13 +134,13 @@ namespace WindowsPrivacy
             Section(body, "about.warrantyHead", L.T("about.warranty"));
 
             body.Children.Add(Heading("about.licenseHead"));
-            foreach (var cr in AboutInfo.LicenseKeys)
+            foreach (var key in AboutInfo.LicenseKeys)
             {
                 var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
                 var bullet = new TextBlock { Text = "•", Margin = new Thickness(2, 0, 8, 0), Foreground = Res("SubtleBrush") };
                 DockPanel.SetDock(bullet, Dock.Left);
                 row.Children.Add(bullet);
-                row.Children.Add(new TextBlock { Text = L.T(cr), TextWrapping = TextWrapping.Wrap });
+                row.Children.Add(new TextBlock { Text = L.T(key), TextWrapping = TextWrapping.Wrap });
                 body.Children.Add(row);
             }
 
@@ -155,7 +155,7 @@ namespace WindowsPrivacy
             foot.Inlines.Add(new System.Windows.Documents.Run(L.T("about.copyright") + " · "));
             var link = new System.Windows.Documents.Hyperlink(
                     new System.Windows.Documents.Run("alrinor.example")) { Foreground = Res("AccentTextBrush") };
-            link.Click += (s, e) => WebLink.Open(Brand.WebPage(L.Lang, "imprint"), log, this);
+            link.Click += (s, e) => WebLink.Open(Brand.WebPage(L.Lang, Brand.ImprintPath), log, this);
             AutomationProperties.SetName(link, "alrinor.example");
             foot.Inlines.Add(link);
             body.Children.Add(foot);
@@ -192,7 +192,7 @@ namespace WindowsPrivacy
                 VerticalAlignment = VerticalAlignment.Center
             };
             AutomationProperties.SetName(web, L.T("about.web"));
-            web.Click += (s, e) => WebLink.Open(Brand.WebPage(L.Lang, "privacy-protector"), log, this);
+            web.Click += (s, e) => WebLink.Open(Brand.WebPage(L.Lang, Brand.ProductPath), log, this);
             links.Children.Add(web);
             foot2.Children.Add(links);
 

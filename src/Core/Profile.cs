@@ -14,8 +14,8 @@ namespace WindowsPrivacy.Core
     public class Profile
     {
         public string Preset { get; set; } = "recommended";                     // preset name
-        public List<string> Selected { get; set; } = new List<string>();       // action ids
-        public List<string> Applied { get; set; } = new List<string>();         // action ids that we successfully applied on this PC
+        public List<string> Selected { get; set; } = new List<string>();       // item ids
+        public List<string> Applied { get; set; } = new List<string>();         // item ids that we successfully applied on this PC
         public Dictionary<string, string> AppliedVersions { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); // id -> catalog version it was applied under
 
         // id -> when the user applied it

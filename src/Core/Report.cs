@@ -78,12 +78,12 @@ namespace WindowsPrivacy.Core
                 foreach (var f in envList) sb.AppendLine("  - " + f.Text);
             }
 
-            foreach (var cat2 in cat.Categories)
+            foreach (var category in cat.Categories)
             {
-                var inCat = list.Where(s => s.Item.Category == cat2.Id).ToList();
+                var inCat = list.Where(s => s.Item.Category == category.Id).ToList();
                 if (inCat.Count == 0) continue;
                 sb.AppendLine();
-                sb.AppendLine("--- " + cat2.Name.Get(L.Lang) + " ---");
+                sb.AppendLine("--- " + category.Name.Get(L.Lang) + " ---");
                 foreach (var s in inCat)
                 {
                     sb.AppendLine("[" + StatusText(s.Status) + "] " + s.Item.Name.Get(L.Lang));

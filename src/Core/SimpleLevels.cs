@@ -240,7 +240,7 @@ namespace WindowsPrivacy.Core
                     foreach (System.Management.ManagementObject o in s.Get())
                     {
                         object v = o["PartOfDomain"];
-                        sys.PartOfDomain = v is bool b && (bool)b;
+                        sys.PartOfDomain = v is bool b && b;
                     }
             }
             catch { }
