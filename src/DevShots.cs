@@ -38,24 +38,24 @@ namespace WindowsPrivacy
         static Window Build(string name, AppSession s)
         {
             Catalog cat = s.Catalog; SystemInfo sys = s.Sys;
-            bool adv = !sys.IsAdmin;
+            bool needsUac = !sys.IsAdmin;
             switch (name)
             {
-                case "level:recommended": return SimpleDialogs.BuildApply(null, cat, sys, "recommended", adv, null);
-                case "level:maximum": return SimpleDialogs.BuildApply(null, cat, sys, "maximum", adv, null);
+                case "level:recommended": return SimpleDialogs.BuildApply(null, cat, sys, "recommended", needsUac, null);
+                case "level:maximum": return SimpleDialogs.BuildApply(null, cat, sys, "maximum", needsUac, null);
                 case "level:basic-down":
                     var plan = new LevelPlan { Target = "basic" };
                     plan.ToRevert.AddRange(SimpleLevels.ApplicableItems(cat, sys, "recommended").Where(i => !i.InPreset("basic")));
-                    return SimpleDialogs.BuildLower(null, "basic", plan, adv);
-                case "revertall": return SimpleDialogs.BuildRevertAll(null, 33, 2, true, adv);
+                    return SimpleDialogs.BuildLower(null, "basic", plan, needsUac);
+                case "revertall": return SimpleDialogs.BuildRevertAll(null, 33, 2, true, needsUac);
                 case "cleanup":
                     var pool = SimpleLevels.CleanupItems(cat, sys);
-                    var secs = pool.Take(Math.Max(1, pool.Count - 2)).Select(a => a.Id).ToList();
-                    return SimpleDialogs.BuildCleanup(null, pool, secs, adv, out _);
+                    var installed = pool.Take(Math.Max(1, pool.Count - 2)).Select(a => a.Id).ToList();
+                    return SimpleDialogs.BuildCleanup(null, pool, installed, needsUac, out _);
                 case "watch": return new WatchDialog(true, "notify");
                 case "about": return new AboutDialog(cat.Version, null);
                 case "result-partial": return SimpleDialogs.BuildResult(null, L.T("simple.resOk"), 2, true);
-                case "leftover": return SimpleDialogs.BuildLeftover(null, new[] { "AdvancedSystemCareService17" }, adv);
+                case "leftover": return SimpleDialogs.BuildLeftover(null, new[] { "AdvancedSystemCareService17" }, needsUac);
                 case "confirm-advanced":
                     var advItems = cat.Items.Where(sys.Applies).Take(6).Select(i => i.Name.Get(L.Lang)
                         + (i.Risk == "safe" ? "" : "  (" + Report.RiskText(i.Risk) + ")")).ToList();
@@ -76,7 +76,7 @@ namespace WindowsPrivacy
             string lvl = SimpleDialogs.LevelTitle("recommended");
             foreach (var v in new[] { "reverted", "partial", "ok", "found", "some", "failed" })
             {
-                SimpleWindow.StatusTexts(v, lvl, v == "ok" ? 33 : 3, out string t, out string m, out string sup);
+                SimpleWindow.StatusTexts(v, lvl, v == "ok" ? 33 : 3, out string kind, out string head, out string sub);
                 System.Windows.Controls.Button action = null;
                 var extra = new List<UIElement>();
                 if (v == "reverted") { action = new Button { Content = L.T("simple.reapply"),
@@ -84,8 +84,8 @@ namespace WindowsPrivacy
                     extra.Add(SimpleWindow.FailedRow(2, null)); }
                 if (v == "failed") { action = new Button { Content = L.T("simple.details"),
                     Style = (Style)Application.Current.FindResource("LinkButton"), FontSize = 14, FontWeight = FontWeights.SemiBold }; }
-                if (v == "ok") { sup = L.T("simple.statusOkSupport"); action = WebLink.SupportButton(false, null); }
-                var card = SimpleWindow.StatusCard(t, m, sup, action, extra);
+                if (v == "ok") { sub = L.T("simple.statusOkSupport"); action = WebLink.SupportButton(false, null); }
+                var card = SimpleWindow.StatusCard(kind, head, sub, action, extra);
                 card.Margin = new Thickness(0, 0, 0, 10);
                 wrap.Children.Add(card);
             }

@@ -16,8 +16,8 @@ namespace WindowsPrivacy
             if (names == null || names.Count == 0)
                 return null;
 
-            bool hasSystem = s.Sys.IsAdmin;
-            string ok = SimpleDialogs.BuildLeftover(owner, names, needsUac: !hasSystem).Ask();
+            bool isAdmin = s.Sys.IsAdmin;
+            string ok = SimpleDialogs.BuildLeftover(owner, names, needsUac: !isAdmin).Ask();
             if (ok != "yes")
                 return null;
 
@@ -26,7 +26,7 @@ namespace WindowsPrivacy
             int code;
             try
             {
-                if (hasSystem)
+                if (isAdmin)
                 {
                     code = await Task.Run(() =>
                     {

@@ -126,7 +126,7 @@ namespace WindowsPrivacy
 
         public static UIElement BulletLine(string text, Brush fg = null, double size = 0, Mark mark = Mark.Dot)
         {
-            var grid = new DockPanel { Margin = new Thickness(mark == Mark.Dot ? 4 : 0, mark == Mark.Dot ? 3 : 5, 0, 0) };
+            var row = new DockPanel { Margin = new Thickness(mark == Mark.Dot ? 4 : 0, mark == Mark.Dot ? 3 : 5, 0, 0) };
             var tb = new TextBlock
             {
                 Text = text, TextWrapping = TextWrapping.Wrap,
@@ -143,16 +143,16 @@ namespace WindowsPrivacy
             else
             {
                 var ic = (mark == Mark.Space)
-                    ? (FrameworkElement)new System.Windows.Controls.Border { Width = 14 }
+                    ? new System.Windows.Controls.Border { Width = 14 }
                     : Icons.ListMark(mark == Mark.Info, mark == Mark.Info ? "SubtleBrush" : "WarnFg");
                 ic.VerticalAlignment = VerticalAlignment.Top;
                 ic.Margin = new Thickness(0, Math.Max(0, ((size > 0 ? size : 15) * 1.33 - 14) / 2), 8, 0);
                 marker = ic;
             }
             DockPanel.SetDock(marker, Dock.Left);
-            grid.Children.Add(marker);
-            grid.Children.Add(tb);
-            return grid;
+            row.Children.Add(marker);
+            row.Children.Add(tb);
+            return row;
         }
 
         public SimpleDialog Add(UIElement e) { _body.Children.Add(e); return this; }

@@ -16,7 +16,7 @@ namespace WindowsPrivacy {
 
         /// <summary>Zdanie poziomu w zapisie 1. przypadka / biernika ("simple.l4.acc").</summary>
         public static string LevelKey(string level, string part) =>
-            "simple." + "l" + (Array.IndexOf(SimpleLevels.Order, level) + 1) + "." + part;
+            "simple.l" + (Array.IndexOf(SimpleLevels.Order, level) + 1) + "." + part;
         public static string LevelText(string level, string part) => L.T(LevelKey(level, part));
         /// <summary>Nazwa poziomu w mianowniku ("Standardowy") — tytuły list.</summary>
         public static string LevelTitle(string level) => LevelText(level, "title");

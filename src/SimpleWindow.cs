@@ -177,7 +177,7 @@ namespace WindowsPrivacy
             Title = "AlriNor Privacy Protector";
             AdvancedButton.Content = Icons.WithText(
                 L.T("simple.advanced").TrimEnd('›', ' '),
-                Icons.Glyph("M4.5,2.5 L8,6 L4.5,9.5", "SubtleBrush", 12, 1.5, 0), false, 8);
+                Icons.Glyph(Icons.ChevronRight, "SubtleBrush", 12, 1.5, 0), false, 8);
             AutomationProperties.SetName(AdvancedButton, L.T("simple.advanced"));
             BuildHeaderLinks();
             Body.Children.Clear();
@@ -422,7 +422,7 @@ namespace WindowsPrivacy
                     action = SmallButton(L.T("simple.reapply"), true);
                     action.Click += async delegate
                     {
-                        if (!_busy && BackupUsable()) await RunAction("reapply:" + chosen);
+                        if (!_busy && MayChange()) await RunAction("reapply:" + chosen);
                     };
                     hasPrimaryAction = true;
                 }
@@ -572,7 +572,7 @@ namespace WindowsPrivacy
             var content = new StackPanel { Orientation = Orientation.Horizontal };
             if (basic || rec)
             {
-                FrameworkElement glyph = basic ? Icons.Glyph("M2.5,6.2 L4.7,8.4 L9.5,3.5", fg, 12, 1.6, 0) : Icons.Star(fg);
+                FrameworkElement glyph = basic ? Icons.Glyph(Icons.Check, fg, 12, 1.6, 0) : Icons.Star(fg);
                 glyph.Margin = new Thickness(0, 0, 5, 0);
                 content.Children.Add(glyph);
             }
@@ -594,7 +594,7 @@ namespace WindowsPrivacy
 
         private GroupBorder BuildCard(string level, string current, bool statusHasPrimary)
         {
-            int type = Array.IndexOf(SimpleLevels.Order, level) + 1;
+            int levelNumber = Array.IndexOf(SimpleLevels.Order, level) + 1;
             var status = SimpleLevels.Evaluate(_s.Catalog, _s.Sys, _s.States, _s.Profile.Applied, level, _s.UnstableIds);
 
             bool chosen = level == current;
@@ -623,7 +623,7 @@ namespace WindowsPrivacy
                 DockPanel.SetDock(marker, Dock.Right);
                 emblemRow.Children.Add(marker);
             }
-            var meter = Icons.Meter(type); meter.Margin = new Thickness(0);
+            var meter = Icons.Meter(levelNumber); meter.Margin = new Thickness(0);
             meter.VerticalAlignment = VerticalAlignment.Center;
             emblemRow.Children.Add(meter);
             head.Children.Add(emblemRow);
@@ -653,17 +653,17 @@ namespace WindowsPrivacy
                     CornerRadius = new CornerRadius(6), MinHeight = 48
                 };
                 var confirmContent = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-                confirmContent.Children.Add(Icons.Glyph("M2.5,6.2 L4.7,8.4 L9.5,3.5", "OkFg", 12, 1.6, 14));
+                confirmContent.Children.Add(Icons.Glyph(Icons.Check, "OkFg", 12, 1.6, 14));
                 confirmContent.Children.Add(new TextBlock { Text = L.T("simple.setDone").TrimStart('✓', ' '), Foreground = Res("OkFg"), FontWeight = FontWeights.SemiBold, Margin = new Thickness(7, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
                 confirm.Child = confirmContent;
                 actionArea = confirm;
             }
             else
             {
-                string wort = chosen ? L.T("simple.finish") : L.T("simple.set");
-                var primary = new Button { Content = wort, MinHeight = 48, FontSize = 15, FontWeight = FontWeights.SemiBold };
+                string buttonText = chosen ? L.T("simple.finish") : L.T("simple.set");
+                var primary = new Button { Content = buttonText, MinHeight = 48, FontSize = 15, FontWeight = FontWeights.SemiBold };
                 if (labeled) primary.Style = (Style)Application.Current.FindResource(statusHasPrimary && chosen ? "AccentOutlineButton" : "PrimaryButton");
-                AutomationProperties.SetName(primary, wort + " – " + levelTitle);
+                AutomationProperties.SetName(primary, buttonText + " – " + levelTitle);
                 primary.Click += (s, e) => Level_Click(level);
                 actionArea = primary;
             }
@@ -678,12 +678,12 @@ namespace WindowsPrivacy
             int breakCount = applicable.Count(i => i.BreaksShort != null);
             if (breakCount == 0)
             {
-                var dachstuhl = new DockPanel { MinHeight = 40 };
-                var hakenBox = IconBox(Icons.Glyph("M2.5,6.2 L4.7,8.4 L9.5,3.5", "OkFg", 12, 1.6, 14));
-                DockPanel.SetDock(hakenBox, Dock.Left);
-                dachstuhl.Children.Add(hakenBox);
-                dachstuhl.Children.Add(new TextBlock { Text = L.T("simple.noBreaks"), FontSize = 14, Foreground = Res("SubtleBrush"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
-                listArea.Children.Add(dachstuhl);
+                var noBreaksRow = new DockPanel { MinHeight = 40 };
+                var checkIcon = IconBox(Icons.Glyph(Icons.Check, "OkFg", 12, 1.6, 14));
+                DockPanel.SetDock(checkIcon, Dock.Left);
+                noBreaksRow.Children.Add(checkIcon);
+                noBreaksRow.Children.Add(new TextBlock { Text = L.T("simple.noBreaks"), FontSize = 14, Foreground = Res("SubtleBrush"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
+                listArea.Children.Add(noBreaksRow);
             }
             else
             {
@@ -859,7 +859,7 @@ namespace WindowsPrivacy
 
         /// <summary>Verweigert Änderungen, solange ein Grund dagegen vorliegt oder die Sicherung
         /// nicht beschreibbar ist, und nennt diesen Grund.</summary>
-        private bool BackupUsable()
+        private bool MayChange()
         {
             string reason = _s.RefusalReason
                 ?? (_s.Ctx.Backup.ReadOnly ? L.F("ui.backupUnavailable", _s.Ctx.Backup.FilePath) : null);
@@ -870,7 +870,7 @@ namespace WindowsPrivacy
 
         private async void Level_Click(string level)
         {
-            if (_busy || !BackupUsable()) return;
+            if (_busy || !MayChange()) return;
             LevelPlan plan = SimpleLevels.Plan(_s.Catalog, _s.Sys, _s.States, _s.ChangedByProgram, level);
             // Nichts zu tun und schon Administrator: ohne Rückfrage nur die Stufe vermerken.
             bool confirmed = plan.ToApply.Count == 0 && plan.ToRevert.Count == 0 && _s.Sys.IsAdmin ? true
@@ -882,7 +882,7 @@ namespace WindowsPrivacy
 
         private async Task RevertAll_Click()
         {
-            if (_busy || !BackupUsable()) return;
+            if (_busy || !MayChange()) return;
             var changed = _s.Engine.ItemsChangedByProgram();
             bool watchInstalled = WatchInstalled();
             if (changed.Count == 0 && !watchInstalled && _s.Profile.SimpleLevel == null)
@@ -898,7 +898,7 @@ namespace WindowsPrivacy
 
         private async Task Cleanup_Click()
         {
-            if (_busy || !BackupUsable()) return;
+            if (_busy || !MayChange()) return;
             var eligible = SimpleLevels.CleanupItems(_s.Catalog, _s.Sys);
             var ids = SimpleDialogs.ConfirmCleanup(this, eligible, InstalledCleanupApps(), NeedsUac);
             if (ids != null && ids.Count > 0) await RunAction("cleanup", ids);
@@ -959,7 +959,7 @@ namespace WindowsPrivacy
 
         private async Task Execute(string action, List<string> ids)
         {
-            if (!BackupUsable()) return;          // Hinweis nennt den Grund
+            if (!MayChange()) return;          // Hinweis nennt den Grund
             var outcomes = new List<ActionOutcome>();
             bool finished = false;
             bool watchBefore = WatchInstalled();
@@ -1233,14 +1233,14 @@ namespace WindowsPrivacy
             double headerH = HeaderBar.ActualHeight;
             var m = Body.Margin;
             double height = headerH + m.Top + Body.ActualHeight + m.Bottom;
-            var bodyPoint = Body.TranslatePoint(new Point(0, 0), (UIElement)Scroller);
+            var bodyPoint = Body.TranslatePoint(new Point(0, 0), Scroller);
             var dpi = VisualTreeHelper.GetDpi(this);
             var dv = new DrawingVisual();
             using (var dc = dv.RenderOpen())
             {
                 dc.DrawRectangle(Res("BgBrush"), null, new Rect(0, 0, width, height));
-                dc.DrawRectangle((Brush)DevShots.ExactBrush(HeaderBar), null, new Rect(0, 0, width, headerH));
-                dc.DrawRectangle((Brush)DevShots.ExactBrush(Body), null, new Rect(bodyPoint.X, headerH + m.Top, Body.ActualWidth, Body.ActualHeight));
+                dc.DrawRectangle(DevShots.ExactBrush(HeaderBar), null, new Rect(0, 0, width, headerH));
+                dc.DrawRectangle(DevShots.ExactBrush(Body), null, new Rect(bodyPoint.X, headerH + m.Top, Body.ActualWidth, Body.ActualHeight));
             }
             var rtb = new RenderTargetBitmap((int)Math.Ceiling(width * dpi.DpiScaleX), (int)Math.Ceiling(height * dpi.DpiScaleY), dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
             rtb.Render(dv);
@@ -1271,8 +1271,8 @@ namespace WindowsPrivacy
         private string FoldMetrics()
         {
             if (_actionCells.Count == 0 || _tilesHost == null) return "";
-            double Top(FrameworkElement e) => e.TranslatePoint(new Point(0, 0), (UIElement)Scroller).Y;
-            double Bottom(FrameworkElement e) => e.TranslatePoint(new Point(0, e.ActualHeight), (UIElement)Scroller).Y;
+            double Top(FrameworkElement e) => e.TranslatePoint(new Point(0, 0), Scroller).Y;
+            double Bottom(FrameworkElement e) => e.TranslatePoint(new Point(0, e.ActualHeight), Scroller).Y;
             var screen = System.Windows.SystemParameters.WorkArea;
             return "window=" + Invariant(ActualWidth) + "x" + Invariant(ActualHeight) + "\r\nwork_area=" + Invariant(screen.Width) + "x" + Invariant(screen.Height)
                 + "\r\nviewport_h=" + Invariant(Scroller.ViewportHeight)
