@@ -7,34 +7,34 @@ using WindowsPrivacy.Core;
 
 namespace WindowsPrivacy {
     /// <summary>
-    /// Dialogi prostego trybu: pytania składane z gotowych części plus lista zmian wyliczona z
-    /// SystemInfo.
+    /// The dialogs of the simple mode: questions put together from ready parts, plus the list of
+    /// changes worked out from SystemInfo.
     /// </summary>
     public static class SimpleDialogs {
         public const string Yes = "yes";
         public const string Back = "back";
 
-        /// <summary>Zdanie poziomu w zapisie 1. przypadka / biernika ("simple.l4.acc").</summary>
+        /// <summary>A level's text in the nominative or the accusative ("simple.l2.acc").</summary>
         public static string LevelKey(string level, string part) =>
             "simple.l" + (Array.IndexOf(SimpleLevels.Order, level) + 1) + "." + part;
         public static string LevelText(string level, string part) => L.T(LevelKey(level, part));
-        /// <summary>Nazwa poziomu w mianowniku ("Standardowy") — tytuły list.</summary>
+        /// <summary>The level's name in the nominative ("Doporučená"): titles of lists.</summary>
         public static string LevelTitle(string level) => LevelText(level, "title");
-        /// <summary>Nazwa poziomu w bierniku ("Standardową") — gdzie kończy się zdanie.</summary>
+        /// <summary>The level's name in the accusative ("doporučenou ochranu"): where it ends a sentence.</summary>
         public static string LevelAccusative(string level) => LevelText(level, "acc");
 
-        /// <summary>Skróty zmian stojące za zdaniem (BreaksShort/NoticeShort).</summary>
+        /// <summary>The short forms of the changes behind the sentence (BreaksShort/NoticeShort).</summary>
         static List<string> Short(IEnumerable<CatalogItem> items,
                                   Func<CatalogItem, LocalizedText> pick) =>
             items.Select(pick).Where(t => t != null).Select(t => t.Get(L.Lang)).ToList();
 
-        /// <summary>Pytanie o włączenie ochrony na poziomie (false = wstecz/anulowano).</summary>
+        /// <summary>Asks whether to switch on the level's protection (false = back/cancelled).</summary>
         public static bool ConfirmApply(Window owner, Catalog c, SystemInfo sys, string level,
                                         bool needsUac, IList<CatalogItem> alsoRevert = null) =>
             BuildApply(owner, c, sys, level, needsUac, alsoRevert).Ask() == Yes;
 
-        /// <summary>Pytanie o włączenie ochrony na poziomie. Maksymalny dostaje ostrzegawczy
-        /// pasek o skutkach. alsoRevert: zmiany, które przy tym zostaną wycofane.</summary>
+        /// <summary>Asks whether to switch on the level's protection. Maximum gets a warning bar
+        /// about the effects. alsoRevert: the changes that are reverted along the way.</summary>
         public static SimpleDialog BuildApply(Window owner, Catalog c, SystemInfo sys, string level,
                                               bool needsUac, IList<CatalogItem> alsoRevert = null) {
             bool max = level == "maximum";
@@ -47,7 +47,7 @@ namespace WindowsPrivacy {
                 dlg.Bullets(null, br, mark: SimpleDialog.Mark.Breaks);
             } else dlg.Bullets(L.T("simple.breaksHead"), br, mark: SimpleDialog.Mark.Breaks);
             dlg.Bullets(L.T("simple.noticeHead"), nt, mark: SimpleDialog.Mark.Info);
-            // Uwagi zależne od systemu, każda tylko raz.
+            // Notes that depend on the system, each only once.
             foreach (string note in items.Where(i => i.OsNote != null && i.OsNote.Os == sys.OsTag)
                 .Select(i => i.OsNote.Text.Get(L.Lang)).Distinct())
                 dlg.Bar(note, SimpleDialog.BarKind.Warn);
@@ -61,7 +61,7 @@ namespace WindowsPrivacy {
             return dlg;
         }
 
-        /// <summary>Pytanie o obniżenie poziomu (false = wstecz).</summary>
+        /// <summary>Asks whether to lower the level (false = back).</summary>
         public static bool ConfirmLower(Window owner, string level, LevelPlan plan, bool needsUac) =>
             BuildLower(owner, level, plan, needsUac).Ask() == Yes;
 
@@ -77,7 +77,7 @@ namespace WindowsPrivacy {
             return dlg;
         }
 
-        /// <summary>Wycofanie wszystkiego — liczby zmian w zdaniu.</summary>
+        /// <summary>Reverting everything: the numbers of changes go into the sentence.</summary>
         public static bool ConfirmRevertAll(Window owner, int settings, int removedApps,
                                             bool watchInstalled, bool needsUac) =>
             BuildRevertAll(owner, settings, removedApps, watchInstalled, needsUac).Ask() == Yes;
@@ -94,8 +94,8 @@ namespace WindowsPrivacy {
             return dlg;
         }
 
-        /// <summary>Dialog usuwania aplikacji: zaznaczenia z listy, zgoda ze „Rozumiem”.
-        /// Zwraca ID do usunięcia (null = wstecz/anulowano).</summary>
+        /// <summary>The app removal dialog: ticks in the list, consent with the agree box.
+        /// Returns the ids to remove (null = back/cancelled).</summary>
         public static List<string> ConfirmCleanup(Window owner, IList<CatalogItem> apps,
                                                   ICollection<string> installed, bool needsUac) {
             List<CheckBox> boxes;
@@ -142,7 +142,7 @@ namespace WindowsPrivacy {
             dlg.UacHint(needsUac);
             var go = dlg.Button(Yes, L.T("simple.dlgCleanupButton"), primary: true);
             dlg.Button(Back, L.T("simple.back"), false, true, true);
-            // Aktywne dopiero z jawną zgodą ORAZ co najmniej jednym zaznaczeniem.
+            // Enabled only with explicit consent AND at least one ticked app.
             Action gate = () => go.IsEnabled = agree.IsChecked == true &&
                                                list.Any(b => b.IsChecked == true);
             agree.Checked += (s, e) => gate();
@@ -156,7 +156,7 @@ namespace WindowsPrivacy {
             return dlg;
         }
 
-        /// <summary>Pytanie o usunięcie tego, co zostało po usuniętych aplikacjach.</summary>
+        /// <summary>Asks whether to remove what removed apps left behind.</summary>
         public static SimpleDialog BuildLeftover(Window owner, IList<string> names, bool needsUac) {
             var dlg = new SimpleDialog(owner, L.T("leftover.dlgTitle"));
             dlg.Text(L.F("leftover.dlgText", string.Join(", ", names)));
@@ -167,7 +167,7 @@ namespace WindowsPrivacy {
             return dlg;
         }
 
-        /// <summary>Zwykłe „OK”.</summary>
+        /// <summary>A plain “OK”.</summary>
         public static void Info(Window owner, string heading, string text = null) =>
             BuildInfo(owner, heading, text).Ask();
 
@@ -191,7 +191,7 @@ namespace WindowsPrivacy {
             return dlg;
         }
 
-        /// <summary>Pytanie o tygodniowy przegląd zmian (true = Tak).</summary>
+        /// <summary>Asks about the weekly check for changes (true = Yes).</summary>
         public static bool AskWatch(Window owner) => BuildWatch(owner).Ask() == Yes;
 
         public static SimpleDialog BuildWatch(Window owner) {
@@ -202,8 +202,8 @@ namespace WindowsPrivacy {
             return dlg;
         }
 
-        /// <summary>Wynik zastosowania: heading -> „wszystko zadziałało”; failed -> opis częściowy.
-        /// Zwraca true tylko, gdy wybrano ponowne uruchomienie teraz.</summary>
+        /// <summary>The result of applying: heading -> "everything worked"; failed -> a partial account.
+        /// Returns true only when restarting now was chosen.</summary>
         public static bool Result(Window owner, string heading, int failed, bool offerRestart) =>
             BuildResult(owner, heading, failed, offerRestart).Ask() == Yes;
 

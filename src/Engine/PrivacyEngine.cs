@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace WindowsPrivacy.Core
 {
-    /// <summary>Detect/Apply/Revert über den ganzen Katalog.</summary>
+    /// <summary>Detect/Apply/Revert over the whole catalogue.</summary>
     public class PrivacyEngine
     {
         private readonly Dictionary<string, ActionHandler> _handlers;
@@ -55,7 +55,7 @@ namespace WindowsPrivacy.Core
 
         private bool ActionWasApplied(CatalogItem item, ActionDef a)
         {
-            if (string.IsNullOrEmpty(a.Since)) return true;      // ohne Versionsangabe: immer Soll
+            if (string.IsNullOrEmpty(a.Since)) return true;      // no version given: always expected
             string current = null;
             AppliedVersions?.TryGetValue(item.Id, out current);
             if (!Version.TryParse(current ?? Profile.LegacyCatalogVersion, out var cv)) cv = new Version(0, 0);
@@ -87,8 +87,8 @@ namespace WindowsPrivacy.Core
 
         // ------------------------------------------------------------------ Apply
 
-        /// <summary>onlyAppliedActions: Aktionen, die nach dem Backup-Vermerk ihrer Version
-        /// ergänzt wurden, werden übersprungen.</summary>
+        /// <summary>onlyAppliedActions: actions added after the version recorded with their
+        /// backup are skipped.</summary>
         public List<ActionOutcome> Apply(IList<CatalogItem> items, Action<int, int> progress = null,
             bool onlyAppliedActions = false)
         {
@@ -113,7 +113,7 @@ namespace WindowsPrivacy.Core
                         ActionOutcome o;
                         if (onlyAppliedActions && !ActionWasApplied(item, a))
                         {
-                            progress?.Invoke(++done, total);   // übersprungen ≠ neu angewendet
+                            progress?.Invoke(++done, total);   // skipped ≠ newly applied
                             continue;
                         }
                         try { o = _handlers[a.Type].Apply(a, Ctx); }
@@ -139,7 +139,7 @@ namespace WindowsPrivacy.Core
             return outcomes;
         }
 
-        /// <summary>Einige Updates schreiben den Wert nach kurzer Zeit erneut zurück.</summary>
+        /// <summary>Some updates write the value back again after a short while.</summary>
         private void RecheckLater(List<ActionOutcome> outcomes)
         {
             var applied = outcomes.Where(o => o.Kind == OutcomeKind.Done
@@ -167,8 +167,8 @@ namespace WindowsPrivacy.Core
         public List<ActionOutcome> Revert(IList<CatalogItem> items, Action<int, int> progress = null)
             => RevertCore(items, null, progress);
 
-        /// <summary>Stellt nur Aktionen zurück, deren Original gesichert wurde. Der Hosts-Backup-Schlüssel
-        /// wird entfernt, wenn keine Hosts-Aktion mehr ein Original hat.</summary>
+        /// <summary>Reverts only actions whose original was backed up. The hosts backup key is
+        /// removed when no hosts action has an original any more.</summary>
         public List<ActionOutcome> RevertChanged(IList<CatalogItem> items, Action<int, int> progress = null)
         {
             if (Ctx.Backup.Get("hosts") != null
