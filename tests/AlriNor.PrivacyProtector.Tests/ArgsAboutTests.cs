@@ -10,7 +10,7 @@ namespace AlriNor.PrivacyProtector.Tests
         const string Sid = "S-1-5-21-1000-1000-1000-1001";
         const string Sel = @"C:\Users\x\AppData\Local\Temp\AlriNor_PrivacyProtector_selection_0123456789abcdef0123456789abcdef.json";
 
-        // The tokens Windows hands over for the command lines the program builds for itself (cli-help.md §5).
+        // The tokens Windows hands over for the command lines the program builds for itself.
         [Fact]
         public void ParsesTheProgramsOwnCommandLines()
         {

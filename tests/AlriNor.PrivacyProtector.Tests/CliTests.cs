@@ -17,7 +17,7 @@ namespace AlriNor.PrivacyProtector.Tests
         public CliTests() { L.Lang = "en"; Directory.CreateDirectory(_dir); }
         public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
 
-        // Help, arguments it does not understand and a language it does not have (C1, C10).
+        // Help, arguments it does not understand and a language it does not have.
         [Fact]
         public void HelpBadArgumentsAndLanguageChoice()
         {
@@ -47,7 +47,7 @@ namespace AlriNor.PrivacyProtector.Tests
             finally { L.Lang = "en"; }
         }
 
-        // `check`: each item with its status, what differs for the ones not in effect, and the environment notes (C5).
+        // `check`: each item with its status, what differs for the ones not in effect, and the environment notes.
         [Fact]
         public void CheckReportShowsStatusesAndWhatDiffers()
         {

@@ -22,7 +22,7 @@ namespace AlriNor.PrivacyProtector.Tests
             return new FileSystemAccessRule(who, rights, inherit, propagation, AccessControlType.Allow);
         }
 
-        // A folder the way the data folder is built (Apply.cs NewSecurity), read back from its binary
+        // A folder the way the data folder is built (DataFolder.NewSecurity), read back from its binary
         // form as OpenSecured does.
         static DirectorySecurity Folder(SecurityIdentifier owner, params FileSystemAccessRule[] extra)
         {

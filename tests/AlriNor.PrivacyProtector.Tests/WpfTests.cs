@@ -73,7 +73,7 @@ namespace AlriNor.PrivacyProtector.Tests
             Assert.NotNull(finding.Fix);   // the finding itself stays as the scan made it
         }
 
-        // Windows' theme decides unless /uitheme forces one; high contrast wins over light/dark (T1).
+        // Windows' theme decides unless /uitheme forces one; high contrast wins over light/dark.
         [Fact]
         public void ThemeFollowsWindowsUnlessForced()
         {
