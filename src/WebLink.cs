@@ -175,8 +175,8 @@ namespace WindowsPrivacy
                 Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center
             };
             DockPanel.SetDock(close, Dock.Right);
-            var foot2 = new DockPanel { Margin = new Thickness(24, 10, 24, 18) };
-            foot2.Children.Add(close);
+            var buttonRow = new DockPanel { Margin = new Thickness(24, 10, 24, 18) };
+            buttonRow.Children.Add(close);
 
             // links: support page + product page
             var links = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -194,11 +194,11 @@ namespace WindowsPrivacy
             AutomationProperties.SetName(web, L.T("about.web"));
             web.Click += (s, e) => WebLink.Open(Brand.WebPage(L.Lang, Brand.ProductPath), log, this);
             links.Children.Add(web);
-            foot2.Children.Add(links);
+            buttonRow.Children.Add(links);
 
             var host = new DockPanel();
-            DockPanel.SetDock(foot2, Dock.Bottom);
-            host.Children.Add(foot2);
+            DockPanel.SetDock(buttonRow, Dock.Bottom);
+            host.Children.Add(buttonRow);
             host.Children.Add(scroll);
             Content = host;
             Loaded += (s, e) => close.Focus();

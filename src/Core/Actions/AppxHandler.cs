@@ -57,8 +57,7 @@ namespace WindowsPrivacy.Core
                 {
                     using (var root = RegistryPath.OpenBase(RegistryHive.LocalMachine))
                     {
-                        string err2;
-                        provisioned = PackageNames(root.OpenSubKey(ProvisionedKey, false), out err2)
+                        provisioned = PackageNames(root.OpenSubKey(ProvisionedKey, false), out _)
                                       ?? provisioned;
                     }
                 }
