@@ -19,14 +19,14 @@ using WindowsPrivacy.Core;
 namespace WindowsPrivacy
 {
     /// <summary>
-    /// Die einfache Oberfläche: drei Schutzstufen, Aufräumen vorinstallierter Apps und
-    /// das Zurücknehmen aller Änderungen. Die Expertenseite ist einen Klick entfernt.
+    /// The simple interface: three protection levels, cleanup of preinstalled apps and
+    /// undoing all changes. The expert page is one click away.
     /// </summary>
     public partial class SimpleWindow : Window
     {
-        private const double NarrowWidth = 760;        // unter dieser Breite: Kacheln untereinander
-        private const double CompactWidth = 1200;      // darunter: knappere Abstände und Seitenränder
-        private const double ScrollBarWidth = 12;      // Kopfzeile rechts um die Bildlaufleiste eingerückt
+        private const double NarrowWidth = 760;        // below this width: tiles stacked vertically
+        private const double CompactWidth = 1200;      // below this: tighter spacing and side margins
+        private const double ScrollBarWidth = 12;      // header indented on the right by the scroll bar
 
         private readonly AppSession _s;
         private readonly GuiOptions _opts;
@@ -34,19 +34,19 @@ namespace WindowsPrivacy
         private readonly HashSet<string> _expanded = new HashSet<string>();
         private readonly List<FrameworkElement> _actionCells = new List<FrameworkElement>();
 
-        // Die feste 3er-/2er-Aufteilung setzt eine entsprechend breite Spalte voraus;
-        // schmaler wird untereinander umgesetzt.
-        // Nur das Panel wird beim Umschalten ausgetauscht, nicht die Elemente: jede
-        // Karte und jedes Ausklappfeld behält damit auch die Darstellung, zu der die
-        // Person sie geklappt hat.
+        // The fixed 3-/2-column layout requires a correspondingly wide column;
+        // narrower, everything is stacked vertically instead.
+        // Only the panel is swapped when switching, not the elements: every card
+        // and every disclosure thus also keeps the expanded or collapsed state the
+        // user left it in.
         private ContentControl _cardsHost;
         private ContentControl _tilesHost;
 
         private List<GroupBorder> _cardList;
         private List<Border> _tileList;
 
-        // null = noch nicht gesetzt; sonst die zuletzt gewählte Breite, damit das
-        // Umschalten nicht bei jeder Größenänderung erfolgt.
+        // null = not set yet; otherwise the width last chosen, so that the layout
+        // does not switch on every size change.
         private bool? _narrow, _compact;
 
         private CancellationTokenSource _cts;
@@ -56,7 +56,7 @@ namespace WindowsPrivacy
         private bool _closeAfterBusy;
         private bool _langReady;
 
-        // Fehler der letzten Prüfung; null, solange keine fehlgeschlagen ist.
+        // Error of the last check; null as long as none has failed.
         private string _detectError;
 
         public SimpleWindow(AppSession session, GuiOptions opts)
@@ -68,14 +68,14 @@ namespace WindowsPrivacy
             ThemeManager.Attach(this);
             ThemeManager.Changed += OnThemeChanged;
             Closed += delegate { ThemeManager.Changed -= OnThemeChanged; };
-            // Nie höher/breiter als die Arbeitsfläche — sonst ist der Knopf unten am
-            // Bildschirmrand nicht mehr zu erreichen.
+            // Never taller/wider than the work area — otherwise the button at the bottom
+            // edge of the screen can no longer be reached.
             Rect wa = SystemParameters.WorkArea;
             if (_opts.ShotWidth > 0) Width = Math.Max(MinWidth, _opts.ShotWidth);
             if (_opts.ShotHeight > 0) Height = Math.Max(MinHeight, _opts.ShotHeight);
             if (Height > wa.Height - 16) Height = Math.Max(MinHeight, wa.Height - 16);
             if (Width > wa.Width - 16) Width = Math.Max(MinWidth, wa.Width - 16);
-            // Bei Bildherstellung nicht maximieren — das Fenster muss die gewünschte Größe haben.
+            // Don't maximize when taking a screenshot — the window must have the requested size.
             if (string.IsNullOrEmpty(_opts.ShotPath)) WindowState = WindowState.Maximized;
             UiLanguage.SetUpBox(LangBox);
             _langReady = true;
@@ -114,8 +114,8 @@ namespace WindowsPrivacy
                 await RenderShotAndClose();
         }
 
-        /// <summary>Prüft die Lage, sofern noch nicht geschehen — am Start und beim
-        /// erneuten Versuch nach einer fehlgeschlagenen Prüfung.</summary>
+        /// <summary>Checks the current state, unless already done — at startup and when
+        /// retrying after a failed check.</summary>
         private async Task DetectIfNeeded()
         {
             if (_s.Detected) return;
@@ -148,8 +148,8 @@ namespace WindowsPrivacy
             Render();
         }
 
-        /// <summary>Eine einzelne Aktion, die ein erneuter Start nach einer
-        /// UAC-Abfrage ausführen darf.</summary>
+        /// <summary>A single action that a restart after a
+        /// UAC prompt is allowed to carry out.</summary>
         private static bool IsKnownAction(string a)
         {
             return a == "revertall" || a == "cleanup" || LevelOf(a) != null;
@@ -168,7 +168,7 @@ namespace WindowsPrivacy
 
         private void OnThemeChanged(object sender, EventArgs e)
         {
-            if (!_busy) Render();  // während Prüfung/Durchführung nicht
+            if (!_busy) Render();  // not during a check/run
         }
 
         private void Render()
@@ -187,7 +187,7 @@ namespace WindowsPrivacy
             {
                 if (!_s.Detected)
                 {
-                    // Ohne Fehler oder während einer laufenden Prüfung: nichts anzeigen.
+                    // No error, or a check is in progress: show nothing.
                     if (_detectError == null || _busy) return;
                     var retry = SmallButton(L.T("simple.retry"), true);
                     retry.Click += async delegate
@@ -268,9 +268,9 @@ namespace WindowsPrivacy
             new AboutDialog(_s.Catalog.Version, _s.Log) { Owner = this }.ShowDialog();
         }
 
-        /// <summary>Ab <see cref="NarrowWidth"/> stehen die Stufenkarten in drei, die Kacheln
-        /// in zwei Spalten nebeneinander, darunter untereinander; unter
-        /// <see cref="CompactWidth"/> mit knapperen Abständen.</summary>
+        /// <summary>From <see cref="NarrowWidth"/> on, the level cards sit side by side in three
+        /// columns and the tiles in two, below that stacked vertically; below
+        /// <see cref="CompactWidth"/> with tighter spacing.</summary>
         private void UpdateColumns()
         {
             UpdateHeaderLinks();
@@ -283,10 +283,10 @@ namespace WindowsPrivacy
             bool rebuild = _narrow != narrow || !(_cardsHost.Content is Panel) || !(_tilesHost.Content is Panel);
             _narrow = narrow; _compact = compact;
 
-            double sidePad = compact ? 24 : 32;          // Seitenrand
-            double gap = compact ? 14 : 20;              // Abstand zwischen den Kacheln
-            double half = gap / 2;                       // Ausgleich des negativen Randes der Kartenleiste
-            double pad = compact ? 20 : 24;              // innerer Rand der Kacheln
+            double sidePad = compact ? 24 : 32;          // side margin
+            double gap = compact ? 14 : 20;              // spacing between the tiles
+            double half = gap / 2;                       // offsets the negative margin of the card row
+            double pad = compact ? 20 : 24;              // inner padding of the tiles
             HeaderBar.Padding = new Thickness(sidePad, 14, sidePad + ScrollBarWidth, 10);
             Body.Margin = new Thickness(sidePad, 4, sidePad, 28);
 
@@ -295,7 +295,7 @@ namespace WindowsPrivacy
                 (_cardsHost.Content as Panel)?.Children.Clear();
                 Panel cardRow = narrow ? (Panel)new StackPanel()
                     : new UniformGrid { Columns = 3 };
-                // Nebeneinander teilen die Karten die Höhe ihrer Köpfe und Knopfzeilen.
+                // Side by side, the cards share the height of their headers and button rows.
                 Grid.SetIsSharedSizeScope(cardRow, !narrow);
                 foreach (var card in _cardList) cardRow.Children.Add(card);
                 _cardsHost.Content = cardRow;
@@ -343,7 +343,7 @@ namespace WindowsPrivacy
             };
         }
 
-        /// <summary>Hinweis auf Reste mit einem Knopf, der sie aufräumt.</summary>
+        /// <summary>Notice about leftovers, with a button that cleans them up.</summary>
         private UIElement LeftoverNote(Finding f)
         {
             var note = Note("InfoBg", "InfoFg", f.Text, 10, 0);
@@ -357,7 +357,7 @@ namespace WindowsPrivacy
                 if (_busy) return;
                 await LeftoverUi.RunAsync(this, _s, f, busy =>
                 {
-                    _acting = busy;   // die Bereinigung schreibt: Schließen fragt nach (OnClosing)
+                    _acting = busy;   // the cleanup makes changes: closing asks first (OnClosing)
                     if (busy) ShowBusy(L.T("leftover.working"), true);
                     else HideBusy();
                 });
@@ -371,7 +371,7 @@ namespace WindowsPrivacy
             return note;
         }
 
-        // Art, Überschrift und Unterzeile einer Statusleiste je Variante.
+        // Kind, heading and subline of a status bar for each variant.
         internal static void StatusTexts(string variant, string level, int n, out string kind, out string head, out string sub)
         {
             sub = null;
@@ -445,7 +445,7 @@ namespace WindowsPrivacy
 
             StatusTexts(variant, level, count, out string kind, out string head, out string sub);
 
-            // Unter der Leiste: Zeilen zu fehlgeschlagenen und unbeständigen Punkten.
+            // Below the bar: rows for failed and unstable items.
             var rows = new List<UIElement>();
             if (variant == "failed")
                 action = DetailsLink(delegate { SwitchToAdvanced(onlyProblems: true); });
@@ -457,8 +457,8 @@ namespace WindowsPrivacy
                 rows.Add(UnstableRow(unstable, delegate { SwitchToAdvanced(onlyProblems: true, onlyIds: ofLevel); }));
             }
 
-            // Vollständig gesetzte Stufe ohne Probleme: Hinweis auf Unterstützung, als Knopf
-            // neben dem Ergebnis.
+            // Level fully applied without problems: a pointer to support, as a button
+            // next to the result.
             if (variant == "ok" && count > 0 && action == null && problems == 0 && unstable == 0)
             {
                 sub = L.T("simple.statusOkSupport");
@@ -707,7 +707,7 @@ namespace WindowsPrivacy
             return card;
         }
 
-        /// <summary>Feste Spalte für das Symbol vor einer Zeile.</summary>
+        /// <summary>Fixed column for the icon in front of a row.</summary>
         private static FrameworkElement IconBox(FrameworkElement icon)
         {
             icon.HorizontalAlignment = HorizontalAlignment.Center;
@@ -792,7 +792,7 @@ namespace WindowsPrivacy
             return stack;
         }
 
-        /// <summary>Aufräumpunkte, die weder angewendet noch unzutreffend sind.</summary>
+        /// <summary>Cleanup items that are neither applied nor not applicable.</summary>
         private HashSet<string> InstalledCleanupApps()
         {
             var installed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -806,7 +806,7 @@ namespace WindowsPrivacy
             return installed;
         }
 
-        /// <summary>Eine der beiden Schnellwahl-Kacheln: Symbol, Text und Knopf nebeneinander.</summary>
+        /// <summary>One of the two quick-choice tiles: icon, text and button side by side.</summary>
         private static Border Tile(FrameworkElement icon, string title, string sub, Button button)
         {
             icon.HorizontalAlignment = HorizontalAlignment.Center;
@@ -857,8 +857,8 @@ namespace WindowsPrivacy
             return Tile(Icons.Revert("SubtleBrush"), L.T("simple.revertAll"), L.T("simple.revertAllSub"), button);
         }
 
-        /// <summary>Verweigert Änderungen, solange ein Grund dagegen vorliegt oder die Sicherung
-        /// nicht beschreibbar ist, und nennt diesen Grund.</summary>
+        /// <summary>Refuses changes while there is a reason against them or the backup
+        /// is not writable, and states that reason.</summary>
         private bool MayChange()
         {
             string reason = _s.RefusalReason
@@ -872,7 +872,7 @@ namespace WindowsPrivacy
         {
             if (_busy || !MayChange()) return;
             LevelPlan plan = SimpleLevels.Plan(_s.Catalog, _s.Sys, _s.States, _s.ChangedByProgram, level);
-            // Nichts zu tun und schon Administrator: ohne Rückfrage nur die Stufe vermerken.
+            // Nothing to do and already administrator: just record the level, without asking.
             bool confirmed = plan.ToApply.Count == 0 && plan.ToRevert.Count == 0 && _s.Sys.IsAdmin ? true
                 : plan.ToApply.Count == 0 && plan.ToRevert.Count > 0 ? SimpleDialogs.ConfirmLower(this, level, plan, NeedsUac)
                 : SimpleDialogs.ConfirmApply(this, _s.Catalog, _s.Sys, level, NeedsUac, plan.ToRevert);
@@ -909,7 +909,7 @@ namespace WindowsPrivacy
             try { return WatchTask.IsInstalled(); } catch { return false; }
         }
 
-        // Die gewählte Ebene spiegelt sich in der Auswahl der Expertenseite.
+        // The chosen level is mirrored in the expert page's selection.
         private void SetSelection(string level)
         {
             _s.Profile.Selected = SimpleLevels.ApplicableItems(_s.Catalog, _s.Sys, level).Select(i => i.Id).ToList();
@@ -930,7 +930,7 @@ namespace WindowsPrivacy
                 " /lang " + L.Lang + (L.Resolve(_s.Profile.Lang) == L.Lang ? " /langchosen" : "");
             try
             {
-                // Die bestätigte Auswahl reist als Datei zum erhöhten Start mit.
+                // The confirmed selection is passed to the elevated instance as a file.
                 if (ids != null)
                 {
                     selectionTemp = Path.Combine(Path.GetTempPath(),
@@ -939,12 +939,12 @@ namespace WindowsPrivacy
                     args += " /selection \"" + selectionTemp + "\"";
                 }
                 RunningFile.StartAgain(args, "runas")?.Dispose();
-                _switching = true;     // keine Rückfrage beim Schließen (OnClosing)
+                _switching = true;     // no confirmation prompt when closing (OnClosing)
                 Close();
             }
             catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
             {
-                // Abbruch in der UAC-Abfrage: nichts hat sich geändert, normale Ablehnung.
+                // Cancelled at the UAC prompt: nothing has changed, a normal refusal.
                 if (selectionTemp != null) try { File.Delete(selectionTemp); } catch { }
                 _s.Log.Warn(L.T("ui.elevationCancelled"));
                 SimpleDialogs.Info(this, L.T("simple.uacCancelled"));
@@ -959,7 +959,7 @@ namespace WindowsPrivacy
 
         private async Task Execute(string action, List<string> ids)
         {
-            if (!MayChange()) return;          // Hinweis nennt den Grund
+            if (!MayChange()) return;          // the message states the reason
             var outcomes = new List<ActionOutcome>();
             bool finished = false;
             bool watchBefore = WatchInstalled();
@@ -975,17 +975,17 @@ namespace WindowsPrivacy
             {
                 await Task.Run(() =>
                 {
-                    string level = LevelOf(action);   // eine der drei Ebenen
+                    string level = LevelOf(action);   // one of the three levels
                     LevelPlan plan = null;
                     if (level != null)
                     {
                         plan = SimpleLevels.Plan(_s.Catalog, _s.Sys, _s.States, _s.ChangedByProgram, level);
-                        // "Erneut anwenden" nimmt nichts zurück, es setzt nur wieder.
+                        // "Reapply" reverts nothing, it only applies again.
                         if (action.StartsWith("reapply:", StringComparison.Ordinal)) plan.ToRevert.Clear();
                     }
                     List<CatalogItem> revertTargets = action == "revertall" ? _s.Engine.ItemsChangedByProgram() : null;
 
-                    // Wiederherstellungspunkt vor jeder Änderung
+                    // Restore point before any change
                     if (level != null ? plan.ToApply.Count + plan.ToRevert.Count > 0 : action != "revertall" || revertTargets.Count > 0)
                     {
                         _s.Log.Info(L.T("ui.creatingRestorePoint"));
@@ -993,14 +993,14 @@ namespace WindowsPrivacy
                         if (RestorePoint.Create("AlriNor Privacy Protector " + DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture), out string restorePointMessage, _cts.Token))
                             _s.Log.Info(restorePointMessage);
                         else
-                            _s.Log.Warn(restorePointMessage);  // nur Warnung: der Lauf geht weiter
+                            _s.Log.Warn(restorePointMessage);  // only a warning: the run continues
                         Dispatcher.Invoke(() => BusyText.Text = L.T("simple.progress"));
                     }
 
                     var actionedItems = new List<CatalogItem>();
                     if (level != null)
                     {
-                        // Was vor dem Lauf schon stand, wird als gehalten vermerkt.
+                        // Whatever was already in place before the run is recorded as holding.
                         var holding = SimpleLevels.ApplicableItems(_s.Catalog, _s.Sys, level)
                             .Where(i => _s.States.TryGetValue(i.Id, out ItemState st) && st.Status == ItemStatus.Applied)
                             .Select(i => i.Id).ToList();
@@ -1021,7 +1021,7 @@ namespace WindowsPrivacy
                             outcomes.AddRange(outs);
                         }
                         _s.Profile.RecordHolding(holding, _s.Catalog.Version);
-                        // Die gewählte Ebene setzen, die Auswahl spiegeln, den Expertenentwurf verlassen
+                        // Set the chosen level, mirror the selection, drop the expert draft
                         _s.Profile.SimpleLevel = level;
                         SetSelection(level);
                         _s.ExpertSelection = null;
@@ -1037,7 +1037,7 @@ namespace WindowsPrivacy
                         _s.Profile.SimpleLevel = null;
                         _s.Profile.Preset = "custom";
                         _s.ExpertSelection = null;
-                        // Entfernte Pakete und Fehlgeschlagenes bleiben verzeichnet; alles andere gilt als zurückgenommen.
+                        // Removed packages and failed items stay recorded; everything else counts as reverted.
                         var failedIds = new HashSet<string>(reverts.Where(o => o.IsProblem && o.Item != null).Select(o => o.Item.Id), StringComparer.OrdinalIgnoreCase);
                         _s.Profile.Applied.RemoveAll(delegate (string id)
                         {
@@ -1046,7 +1046,7 @@ namespace WindowsPrivacy
                             return !(c != null && c.Actions.Any(a => a.Type == "appx"));
                         });
                         actionedItems.AddRange(revertTargets);
-                        // Der Wächter gehört zu den Änderungen des Programms und wird mit entfernt.
+                        // The watcher is one of the program's changes and is removed along with them.
                         if (watchBefore || WatchTask.HasInstalledCopy)
                         {
                             try
@@ -1060,7 +1060,7 @@ namespace WindowsPrivacy
                                 _s.Log.Error(watchOffEx.Message); watchOffFailed = watchOffEx.Message;
                             }
                         }
-                        // den Zustand erst löschen, wenn der Wächter entfernt ist
+                        // only delete the state once the watcher has been removed
                         if (watchOffFailed == null) WatchState.Delete(_s.Ctx.DataDir, _s.Log);
                         _s.ReloadWatchState();
                     }
@@ -1078,7 +1078,7 @@ namespace WindowsPrivacy
                     _s.RecordProblems(actionedItems, outcomes);
 
                     Dispatcher.Invoke(() => BusyBar.IsIndeterminate = true);
-                    // Die behandelten Punkte neu prüfen, soweit sie im Katalog stehen
+                    // Re-check the handled items, as far as they are in the catalog
                     var redetect = actionedItems.Where(i => _s.Catalog.Find(i.Id) != null).ToList();
                     if (redetect.Count > 0) _s.SetStates(_s.Engine.Detect(redetect, _s.Profile.Applied));
                 });
@@ -1101,7 +1101,7 @@ namespace WindowsPrivacy
                 HideBusy();
                 Render();
             }
-            if (_closeAfterBusy) { Close(); return; }   // Bestätigung schon im Dialog gestellt
+            if (_closeAfterBusy) { Close(); return; }   // already confirmed in the dialog
             if (!finished) return;
 
             int problems = outcomes.Where(o => o.IsProblem && o.Item != null).Select(o => o.Item.Id).Distinct().Count();
@@ -1160,21 +1160,21 @@ namespace WindowsPrivacy
         {
             if (!_acting || _switching) return;
             e.Cancel = true;
-            if (_closeAfterBusy) return;   // Anfrage läuft schon
+            if (_closeAfterBusy) return;   // close request already pending
             var ask = new SimpleDialog(this, L.T("simple.closeBusy"));
             ask.Button("yes", L.T("ui.close"), false, false, false);
             ask.Button("back", L.T("simple.back"), true, true, true);
             if (ask.Ask() != "yes") return;
-            if (!_acting) { e.Cancel = false; return; }   // Vorgang endete während der Anfrage
+            if (!_acting) { e.Cancel = false; return; }   // operation finished during the prompt
             _closeAfterBusy = true;
             _cts?.Cancel();
         }
 
-        /// <summary>Zur Expertenseite.</summary>
+        /// <summary>Switches to the expert page.</summary>
         private void Advanced_Click(object sender, RoutedEventArgs e) => SwitchToAdvanced(false);
 
-        /// <summary>Öffnet die Expertenseite. <paramref name="onlyProblems"/> zeigt nur, was eben
-        /// problematisch ausging; <paramref name="onlyIds"/> beschränkt auf die genannten Punkte.</summary>
+        /// <summary>Opens the expert page. <paramref name="onlyProblems"/> shows only what just
+        /// ended with a problem; <paramref name="onlyIds"/> limits it to the given items.</summary>
         private void SwitchToAdvanced(bool onlyProblems, List<string> onlyIds = null)
         {
             if (_busy) return;
@@ -1184,7 +1184,7 @@ namespace WindowsPrivacy
             main.WindowState = WindowState == WindowState.Minimized ? WindowState.Normal : WindowState;
             Application.Current.MainWindow = main;
             main.Show();
-            _switching = true;     // keine Rückfrage (OnClosing) beim Schließen dieser Ansicht
+            _switching = true;     // no confirmation prompt (OnClosing) when closing this view
             Close();
         }
 
@@ -1197,20 +1197,20 @@ namespace WindowsPrivacy
         {
             string tag = (LangBox.SelectedItem as LangInfo)?.Tag;
             if (tag == null || tag == L.Lang) return;
-            if (_busy)                                // nie mitten in einer Prüfung/Durchführung
+            if (_busy)                                // never in the middle of a check/run
             {
                 LangBox.SelectedItem = L.Info(L.Lang);
                 return;
             }
             L.Lang = tag;
             _s.ChooseLanguage(tag);
-            if (_s.ProfileExisted) _s.SaveProfile(); // nur aktualisieren, was schon da ist
+            if (_s.ProfileExisted) _s.SaveProfile(); // only update what already exists
             UiLanguage.Apply();
             UiLanguage.SetBoxName(LangBox);
             UiLanguage.FitBox(LangBox);
             Render();
 
-            // Die Umgebungsbefunde tragen Texte in der gewählten Sprache: neu erheben.
+            // The environment findings carry texts in the chosen language: gather them again.
             if (!_s.Detected) return;
             try
             {
@@ -1223,8 +1223,8 @@ namespace WindowsPrivacy
             if (!_busy) Render();
         }
 
-        // Bildherstellung: Kopfzeile und ganzer Inhalt als PNG, dazu eine Datei mit Messwerten;
-        // danach schließt das Fenster.
+        // Screenshot: header and the whole content as PNG, plus a file with measurements;
+        // then the window closes.
         private async Task RenderShotAndClose()
         {
             await Task.Delay(500);
@@ -1261,13 +1261,13 @@ namespace WindowsPrivacy
                     + DevShots.LayoutReport(RootGrid));
             }
             catch (Exception ex) { _s.Log.Warn(ex.Message); }
-            _switching = true;     // keine Rückfrage beim Schließen (OnClosing)
+            _switching = true;     // no confirmation prompt when closing (OnClosing)
             Close();
         }
 
         internal static string Invariant(double v) => v.ToString("0.#", CultureInfo.InvariantCulture);
 
-        // Lage der Knöpfe und Kacheln im sichtbaren Bereich
+        // Position of the buttons and tiles within the visible area
         private string FoldMetrics()
         {
             if (_actionCells.Count == 0 || _tilesHost == null) return "";
